@@ -19,5 +19,8 @@ namespace MysticalWeapons
         public Vector3 Stretch;
 
         public bool CleanMaterials;
+
+        // Dual-wield copies ride the forearm bone instead of the hand.
+        public bool WristMounted;
     }
 }

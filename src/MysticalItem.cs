@@ -89,18 +89,34 @@ namespace MysticalWeapons
 
         protected static GameObject CloneVanilla(GameObject source, string name)
         {
-            // The inactive, persistent parent keeps the clones from waking up in the scene and
-            // survives scene loads.
-            if (!_holder)
-            {
-                var h = new GameObject("MysticalWeaponsPrefabs");
-                h.SetActive(false);
-                UnityEngine.Object.DontDestroyOnLoad(h);
-                _holder = h.transform;
-            }
-            var go = UnityEngine.Object.Instantiate(source, _holder);
+            var go = UnityEngine.Object.Instantiate(source, Holder);
             go.name = name;
             return go;
+        }
+
+        /// <summary>A new, empty prefab under the same holder as the clones.</summary>
+        public static GameObject NewPrefab(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(Holder, false);
+            return go;
+        }
+
+        private static Transform Holder
+        {
+            get
+            {
+                // The inactive, persistent parent keeps the clones from waking up in the scene and
+                // survives scene loads.
+                if (!_holder)
+                {
+                    var h = new GameObject("MysticalWeaponsPrefabs");
+                    h.SetActive(false);
+                    UnityEngine.Object.DontDestroyOnLoad(h);
+                    _holder = h.transform;
+                }
+                return _holder;
+            }
         }
 
         private static Transform _holder;

@@ -22,6 +22,7 @@ namespace MysticalWeapons
         protected virtual bool HasDamage => true;
         protected virtual bool CleanMaterials => false;
         protected virtual bool DualWield => false;
+        protected virtual bool WristMounted => false;
 
         public virtual float IconAngle => -45f;
         protected virtual Vector3 IconView => Vector3.zero;
@@ -85,6 +86,7 @@ namespace MysticalWeapons
                 Offset = ModelOffset,
                 Scale = ModelScale,
                 CleanMaterials = CleanMaterials,
+                WristMounted = WristMounted,
             };
             GameObject worldModel = ModelUtil.ReplaceModel(prefab, PrefabName, builder, materials, placement, null);
             // Dual-wield weapons get an extra skinned copy and a back-mounted crossed copy, both
@@ -142,6 +144,12 @@ namespace MysticalWeapons
         }
 
         public virtual void DecorateModel(GameObject model) { }
+
+        /// <summary>The non-zero damage types as "slash:80,pierce:20", for the log.</summary>
+        protected static string DescribeDamage(HitData.DamageTypes damage) => string.Join(",",
+            typeof(HitData.DamageTypes).GetFields()
+                .Where(f => f.FieldType == typeof(float) && (float)f.GetValue(damage) != 0f)
+                .Select(f => $"{f.Name.Substring(2)}:{(float)f.GetValue(damage):0.#}"));
 
         /// <summary>"slash:80,pierce:20" to damage types.</summary>
         protected static HitData.DamageTypes ParseDamage(string spec)

@@ -41,12 +41,18 @@ namespace MysticalWeapons
             new Weapons.Sulfuras(),
             new Weapons.Thunderfury(),
             new Weapons.Warglaives(),
+            new Weapons.HiddenBlades(),
             new Armor.ShardplateHelm(),
             new Armor.ShardplateBreastplate(),
             new Armor.ShardplateGreaves(),
+            new Armor.BrotherhoodHood(),
+            new Armor.BrotherhoodRobe(),
+            new Armor.BrotherhoodLegs(),
+            new Armor.BrotherhoodCape(),
             new Hallows.ElderWand(),
             new Hallows.ResurrectionStone(),
             new Hallows.InvisibilityCloak(),
+            new Items.PortalScroll(),
         };
 
         private void Awake()

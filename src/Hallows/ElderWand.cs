@@ -34,7 +34,7 @@ namespace MysticalWeapons.Hallows
         public override string DisplayName { get { return "The Elder Wand"; } }
         public override string Description { get { return "Fifteen inches of elder wood, knotted like a string of beads. The Deathstick, the Wand of Destiny - unbeatable, they say, in the hand of its true master. It knows one curse, and it does not miss twice."; } }
         protected override bool HasDamage { get { return false; } }
-        protected override string DefaultRecipe { get { return "BarkaBranch:2,ElakingHairBundle:3,Eitr:20"; } }
+        protected override string DefaultRecipe { get { return "BarkaBranch:2,ElakingHairBundle:3,Gold:4,Eitr:20"; } }
         protected override string DefaultStation { get { return "piece_magetable"; } }
         protected override int DefaultStationLevel { get { return 5; } }
 

@@ -14,7 +14,7 @@ namespace MysticalWeapons.Items;
 internal class PortalScroll : MysticalWeapon
 {
     const int Parchment = 0;           // cream roll
-    const int Cord = 2;                // ribbon sash binding it
+    const int Cord = 1;                // ribbon sash binding it
     // How long the scroll is read before the portal appears over it.
     const float FormSeconds = 1f;
     // The pose starts just before the gateway does.
@@ -66,7 +66,7 @@ internal class PortalScroll : MysticalWeapon
     {
         // The parchment sheet and the sash tying it.
         //  0  parchment fawn
-        //  2  ribbon red cord round the sheet
+        //  1  ribbon red cord round the sheet
         b.Prism(Parchment, -0.105f, 0.105f, 0.017f, 12, 0f);
 
         b.Prism(Cord, -0.023f, 0.023f, 0.019f, 12, 0f);

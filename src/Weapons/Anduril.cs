@@ -56,7 +56,7 @@ namespace MysticalWeapons.Weapons
         protected override string DefaultDamage => "slash:100,spirit:40";
         protected override string DefaultDamagePerLevel => "slash:6,spirit:5";
 
-        protected override string DefaultRecipe => "SwordIron:1,BlackMetal:20,Eitr:12";
+        protected override string DefaultRecipe => "SwordIron:1,BlackMetal:20,Eitr:12,Crystal:6";
         protected override string DefaultStation => "blackforge";
         protected override int DefaultStationLevel => 2;
 
@@ -249,12 +249,12 @@ namespace MysticalWeapons.Weapons
                 b.Slab(Hilt, Diamond(0.138f * side, 0.024f, 0.014f, 0.016f), 0.016f);
             }
             // The grip with its bands, ending in a collar, a pommel disc and a lobe.
-            b.Prism(Grip, -0.24f, 0.070f, 0.017f, Sides: 8);
+            b.Prism(Grip, -0.24f, 0.070f, 0.017f, sides: 8);
             // Bands at y = -0.20, -0.14, -0.08, -0.02 and 0.04. Their radius of 0.0185 sits just
             // over the grip's 0.017, so they stand out from it.
             for (float y = -0.20f; y < 0.06f; y += 0.060f)
-                b.Prism(Hilt, y, y + 0.008f, 0.0185f, Sides: 8);
-            b.Prism(Hilt, -0.255f, -0.24f, 0.022f, Sides: 8);
+                b.Prism(Hilt, y, y + 0.008f, 0.0185f, sides: 8);
+            b.Prism(Hilt, -0.255f, -0.24f, 0.022f, sides: 8);
             b.Slab(Hilt, Octagon(0f, -0.285f, 0.034f), 0.020f);
             b.Slab(Hilt, Diamond(0f, -0.325f, 0.012f, 0.014f), 0.014f);
         }

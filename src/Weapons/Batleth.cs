@@ -179,8 +179,8 @@ namespace MysticalWeapons.Weapons
                 float a1 = Mathf.Lerp(-HalfAngle, HalfAngle, (i + 1) / (float)seg);
                 Vector2 in0 = Polar(a0, InnerRadius(a0));
                 Vector2 in1 = Polar(a1, InnerRadius(a1));
-                Vector3 out0 = MeshBuilder.V(Polar(a0, OuterRadius));
-                Vector3 out1 = MeshBuilder.V(Polar(a1, OuterRadius));
+                Vector3 out0 = MeshBuilder.V(Polar(a0, OuterRadius), 0f);
+                Vector3 out1 = MeshBuilder.V(Polar(a1, OuterRadius), 0f);
                 // Thickness falls to 30% at the tips: 0.012 in the middle, 0.0036 at ±62°.
                 float t0 = BladeHalfThickness * (1f - Mathf.Abs(a0) / HalfAngle * 0.7f);
                 float t1 = BladeHalfThickness * (1f - Mathf.Abs(a1) / HalfAngle * 0.7f);

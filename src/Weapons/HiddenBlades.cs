@@ -79,8 +79,8 @@ namespace MysticalWeapons.Weapons
         public override void BuildModel(MeshBuilder b)
         {
             // Two leather wrap bands round the wrist.
-            b.Taper(Leather, -0.16f, -0.135f, 0.059f, 0.058f, Sides: 12);
-            b.Taper(Leather, -0.08f, -0.055f, 0.057f, 0.056f, Sides: 12);
+            b.Taper(Leather, -0.16f, -0.135f, 0.059f, 0.058f, sides: 12);
+            b.Taper(Leather, -0.08f, -0.055f, 0.057f, 0.056f, sides: 12);
             // The binding across the wrist.
             int binding = b.Verts.Count;
             b.Box(Leather, new Rect(-0.008f, -0.1f, 0.016f, 0.085f), 0.0095f);

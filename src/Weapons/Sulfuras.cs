@@ -103,16 +103,16 @@ internal class Sulfuras : MysticalWeapon {
     // Molten body with flametal grain and hot trim; the emission is brighter when a custom model is present.
     public override MaterialSpec[] Materials => new[] {
         new MaterialSpec(new Color(0.42f, 0.07f, 0.03f), 0.45f,
-            Textured ? new Color(1f, 0.45f, 0.1f) : new Color(0.12f, 0.02f, 0f)).WithGrain("FlametalNew", tiling: 4f, strength: _grain?.Value ?? 0.55f),
+            Textured ? new Color(1f, 0.45f, 0.1f) : new Color(0.12f, 0.02f, 0f)).WithGrain("FlametalNew", repeats: 4f, strength: _grain?.Value ?? 0.55f),
         new MaterialSpec(new Color(1f, 0.6f, 0.18f), 0.75f,
             Textured ? new Color(0.9f, 0.8f, 0.6f) : new Color(0.55f, 0.28f, 0.05f)),
     };
 
     public override void BuildModel(MeshBuilder b) {
         // Pommel end with a spike below it.
-        b.Taper(Molten, -0.26f, -0.24f, 0.03f, 0.04f, sides: 8, curve: 0f);
-        b.Prism(Molten, -0.24f, -0.14f, 0.04f, sides: 8, curve: 0f);
-        b.Prism(Hot, -0.14f, -0.12f, 0.036f, sides: 8, curve: 0f);
+        b.Taper(Molten, -0.26f, -0.24f, 0.03f, 0.04f, sides: 8, x: 0f);
+        b.Prism(Molten, -0.24f, -0.14f, 0.04f, sides: 8, x: 0f);
+        b.Prism(Hot, -0.14f, -0.12f, 0.036f, sides: 8, x: 0f);
         Spike(b, new Vector3(0f, -0.255f, 0f), Vector3.down, Vector3.right, 0.03f, 0.03f, 0.15f);
 
         // Four spikes around the pommel, slanted outward and down.
@@ -122,12 +122,12 @@ internal class Sulfuras : MysticalWeapon {
             Spike(b, new Vector3(0f, -0.19f, 0f) + o * 0.035f, o + Vector3.down * 0.35f, Vector3.up, 0.022f, 0.022f, 0.11f);
         }
         // Haft.
-        b.Prism(Molten, -0.12f, 0.34f, 0.026f, sides: 8, curve: 0f);
+        b.Prism(Molten, -0.12f, 0.34f, 0.026f, sides: 8, x: 0f);
         // Neck widening up to the head.
-        b.Prism(Hot, 0.34f, 0.36f, 0.055f, sides: 8, curve: 0f);
-        b.Taper(Molten, 0.36f, 0.41f, 0.055f, 0.09f, sides: 8, curve: 0f);
-        b.Taper(Molten, 0.41f, 0.74f, 0.09f, 0.082f, sides: 8, curve: 0f);
-        b.Prism(Molten, 0.74f, 0.78f, 0.06f, sides: 8, curve: 0f);
+        b.Prism(Hot, 0.34f, 0.36f, 0.055f, sides: 8, x: 0f);
+        b.Taper(Molten, 0.36f, 0.41f, 0.055f, 0.09f, sides: 8, x: 0f);
+        b.Taper(Molten, 0.41f, 0.74f, 0.09f, 0.082f, sides: 8, x: 0f);
+        b.Prism(Molten, 0.74f, 0.78f, 0.06f, sides: 8, x: 0f);
         // Head block with bevelled sides.
         b.Box(Molten, Rect.MinMaxRect(-0.11f, 0.78f, 0.11f, 1.08f), 0.08f);
         foreach (float s in new[] { 1f, -1f }) {

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using MysticalWeapons.Example;
+using UnityEngine;
+using Xunit;
+
+// One started game per test run: the plug-in patches the game once, as the loader does.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MysticalWeapons.Tests
+{
+    internal static class World
+    {
+        private static bool _started;
+
+        // A config file edited before the start, as a user would; the rest of the keys keep their defaults.
+        private const string EditedConfig = @"
+[Shardblade]
+Recipe = Iron:5, malformed ,Nope:3,Crystal:1,Silver:x
+
+[Anduril]
+Recipe = SwordIron:1,TrophyGoblinKing:3
+Damage = Slash:12.5,bogus:3,fire:2
+";
+
+        public static void Start()
+        {
+            if (_started) return;
+            _started = true;
+            var root = Path.Combine(Path.GetTempPath(), "mw-tests-" + Guid.NewGuid().ToString("N"));
+            Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(ConfigFile, EditedConfig);
+            Host.Start();
+        }
+
+        public static string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
+
+        public static Player Player => Host.Player;
+
+        public static MysticalItem Item(string prefabName) => Plugin.Items.First(i => i.PrefabName == prefabName);
+
+        public static ItemDrop.ItemData.SharedData Shared(string prefabName) =>
+            Item(prefabName).Prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+
+        public static Recipe RecipeOf(string prefabName) =>
+            ObjectDB.instance.m_recipes.First(r => r && r.m_item && r.m_item.name == prefabName);
+
+        /// <summary>Runs the action with the console captured, and returns what it printed.</summary>
+        public static string Capture(Action action)
+        {
+            var old = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            try { action(); }
+            finally { Console.SetOut(old); }
+            return text.ToString();
+        }
+
+        public static void Step(int frames = 1) => Host.Step(frames);
+    }
+}
