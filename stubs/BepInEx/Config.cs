@@ -63,8 +63,7 @@ namespace BepInEx.Configuration
         readonly Dictionary<(string, string), string> fileValues = new Dictionary<(string, string), string>();
         public string ConfigFilePath { get; }
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             owner = ownerMetadata;

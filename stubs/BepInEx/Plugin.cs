@@ -47,10 +47,10 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
-        void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{sourceName}] {data}");
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);

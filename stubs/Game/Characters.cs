@@ -122,7 +122,7 @@ public class Character : MonoBehaviour
         m_lastHit = hit;
         m_hp = Mathf.Max(0f, m_hp - damage);
         if (triggerEffects) m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
-        if (showDamageText) Debug.Log($"{m_name} takes {damage:0.#} ({hit.m_hitType}{(mod != HitData.DamageModifier.Normal ? ", " + mod : "")}), health {m_hp:0.#}/{GetMaxHealth():0.#}");
+        if (showDamageText) Debug.Log($"{GetHoverName()} takes {damage:0.#} ({hit.m_hitType}{(mod != HitData.DamageModifier.Normal ? ", " + mod : "")}), health {m_hp:0.#}/{GetMaxHealth():0.#}");
         if (m_hp <= 0f)
         {
             m_dead = true;
@@ -134,7 +134,7 @@ public class Character : MonoBehaviour
     protected virtual void OnDeath()
     {
         m_deathEffects.Create(transform.position, transform.rotation, transform);
-        Debug.Log($"{m_name} died");
+        Debug.Log($"{GetHoverName()} died");
         if (ZNetScene.instance && m_nview) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
@@ -154,6 +154,7 @@ public class Character : MonoBehaviour
     public virtual void UseEitr(float eitr) { }
     public virtual void AddEitr(float v) { }
 
+    public string GetHoverName() => m_name.Length > 0 ? m_name : Utils.GetPrefabName(gameObject);
     public SEMan GetSEMan() => m_seman;
     public BaseAI GetBaseAI() => m_baseAI;
     public ZSyncAnimation GetZAnim() => m_zanim;
