@@ -100,7 +100,8 @@ namespace MysticalWeapons.Example
                 var station = recipe.m_craftingStation ? $"{recipe.m_craftingStation.name} level {recipe.m_minStationLevel}" : "by hand";
                 var parts = recipe.m_resources.Select(q => $"{(q.m_resItem ? q.m_resItem.name : "?")} x{q.m_amount}"
                     + (q.m_amountPerLevel > 0 ? $" (+{q.m_amountPerLevel} per level)" : ""));
-                System.Console.WriteLine($"  {name} ({station}): {string.Join(", ", parts)}");
+                var trophy = recipe.m_resources.FirstOrDefault(q => q.m_resItem && q.m_resItem.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy);
+                System.Console.WriteLine($"  {name} ({station}): {string.Join(", ", parts)}" + (trophy != null ? $"; boss trophy {trophy.m_resItem.name}" : ""));
 
                 var icons = recipe.m_item.m_itemData.m_shared.m_icons;
                 if (icons != null && icons.Length > 0 && icons[0])
