@@ -383,6 +383,7 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
+    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString().ToLowerInvariant());
 
     // The ground is the flat plane y = 0.
     public bool FindFloor(Vector3 p, out float height)
@@ -403,6 +404,7 @@ public class PlayerProfile
     public bool HaveCustomSpawnPoint() => m_customSpawn.HasValue;
     public Vector3 GetCustomSpawnPoint() => m_customSpawn ?? Vector3.zero;
     public void SetCustomSpawnPoint(Vector3 point) => m_customSpawn = point;
+    public void ClearCustomSpawnPoint() => m_customSpawn = null;
 }
 
 public class FejdStartup : MonoBehaviour
