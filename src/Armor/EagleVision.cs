@@ -37,7 +37,7 @@ namespace MysticalWeapons.Armor
             {
                 base.UpdateStatusEffect(dt);
                 var player = m_character as Player;
-                if (!player || player != Player.m_localPlayer || !player.IsCrouching())
+                if (!player || player != Player.m_localPlayer || !BrotherhoodPiece.Crouched(player))
                 {
                     _seeing = false;
                     ClearAll();

@@ -140,7 +140,9 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
         Color colour = ColourOf(name);
         var mesh = Box(kindName == "mat" || kindName == "trophy" ? new Vector3(0.3f, 0.2f, 0.3f) : new Vector3(0.08f, 1f, 0.08f));
         var attach = Child(go.transform, "attach");
-        Model(attach, "model", mesh, MaterialOf(name, colour));
+        var material = MaterialOf(name, colour);
+        if (skill != Skill.None) material.SetFloat("_Metallic", 1f); // weapons and tools are metal
+        Model(attach, "model", mesh, material);
 
         var shared = drop.m_itemData.m_shared;
         drop.m_itemData.m_dropPrefab = go;
@@ -239,6 +241,13 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
         // Staffs fire or spawn a prefab of their own.
         var skeleton = Creature("Skeleton_Friendly", "$enemy_skeleton", 40f);
         skeleton.AddComponent<Tameable>();
+        // Plain creatures to fight: an undead one and a forest monster.
+        foreach (var (creature, faction) in new[] { ("Draugr", Character.Faction.Undead), ("Greydwarf", Character.Faction.ForestMonsters) })
+        {
+            var monster = Creature(creature, "$enemy_" + creature.ToLowerInvariant(), 100f);
+            monster.GetComponent<Character>().m_faction = faction;
+            monster.AddComponent<MonsterAI>();
+        }
         var summon = Projectile("staff_skeleton_projectile", "", 0f);
         var spawner = Child(summon.transform, "spawn").gameObject.AddComponent<SpawnAbility>();
         spawner.m_spawnPrefab = new[] { skeleton };
@@ -260,6 +269,7 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
         col.color = new ParticleSystem.MinMaxGradient(fade);
         Particles(equiped, "sparks", new Color(0.7f, 1f, 1f), "gnista_staff");
         Staff("StaffSkeleton", summon, null, Skill.BloodMagic, "staff_summon");
+        Shared("StaffSkeleton").m_attack.m_attackHealthPercentage = 40f; // blood magic costs health
         Staff("StaffLightning", Projectile("staff_lightning_projectile", "lightning:12", 0f), null, Skill.ElementalMagic, "staff_lightning");
         Staff("StaffThunderBlood", Find("staff_lightning_projectile"), null, Skill.BloodMagic, "staff_lightning");
         Staff("StaffFireball", Projectile("staff_fireball_projectile", "fire:80,blunt:30", 0f), null, Skill.ElementalMagic, "staff_fireball");
@@ -417,6 +427,7 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
         smr.bones = list;
         smr.rootBone = bones["Hips"];
         smr.sharedMaterial = MaterialOf("PlayerBody", new Color(0.85f, 0.7f, 0.6f));
+        go.AddComponent<ZSyncAnimation>();
         go.AddComponent<Player>();
         var vis = go.AddComponent<VisEquipment>();
         vis.m_bodyModel = smr;
