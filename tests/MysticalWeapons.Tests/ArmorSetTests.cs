@@ -211,10 +211,14 @@ public class ArmorSetTests : IDisposable
         // The cape's icon: every pixel slate, as bright as its grey over 0.42.
         float k = IconPixel("BrotherhoodCape", true).grayscale / 0.42f;
         Near(new Color(72 / 255f * k, 87 / 255f * k, 110 / 255f * k), IconPixel("BrotherhoodCape", false));
-        // The lining: a front-culled copy whose style texture is the lining colour, alpha kept.
+        // The lining: a front-culled copy whose style texture is the lining colour, alpha kept,
+        // where the mask file (World) is red, and the cape's own texture where it is black.
         var cape = World.Item("BrotherhoodCape").Prefab.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMaterials;
         Assert.Equal((2, 2f, 1f), (cape.Length, cape[0].GetFloat("_Cull"), cape[1].GetFloat("_Cull")));
-        Near(new Color(0.557f, 0.106f, 0.106f, 1f), ((Texture2D)cape[1].GetTexture("_StyleTex")).GetPixel(2, 3));
+        var lining = (Texture2D)cape[1].GetTexture("_StyleTex");
+        Near(new Color(0.557f, 0.106f, 0.106f, 1f), lining.GetPixel(lining.width / 4, 3));
+        int right = (int)(lining.width * 0.7f);
+        Near(((Texture2D)cape[0].GetTexture("_StyleTex")).GetPixel(right, 3), lining.GetPixel(right, 3));
     }
 
     [Fact]

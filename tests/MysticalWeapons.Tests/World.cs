@@ -33,7 +33,14 @@ Damage = Slash:12.5,bogus:3,fire:2
             Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllText(ConfigFile, EditedConfig);
-            Host.Start();
+            // The cape's lining mask is read once, when the cape is made: lined on its left half only.
+            var mask = new Texture2D(4, 1);
+            mask.SetPixels(new[] { Color.red, Color.red, Color.black, Color.black });
+            var maskFile = Path.Combine(ModelUtil.CustomModelDir, "textures", "BrotherhoodCape_LiningMask.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(maskFile));
+            File.WriteAllBytes(maskFile, mask.EncodeToPNG());
+            try { Host.Start(); }
+            finally { File.Delete(maskFile); }
         }
 
         public static string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
