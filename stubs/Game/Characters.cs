@@ -142,7 +142,6 @@ public class Character : MonoBehaviour
     public void Heal(float hp) { if (!IsDead()) m_hp = Mathf.Min(GetMaxHealth(), m_hp + hp); }
     public float GetHealth() => m_hp;
     public void SetHealth(float health) => m_hp = Mathf.Clamp(health, 0f, GetMaxHealth());
-    public float GetHealthPercentage() => m_hp / GetMaxHealth();
     public virtual float GetMaxHealth() => m_health * m_level;
     public void UseHealth(float hp) => m_hp = Mathf.Max(1f, m_hp - hp);
     public bool IsDead() => m_dead;
@@ -172,7 +171,6 @@ public class Character : MonoBehaviour
     public bool IsStaggering() => m_staggerTimer > 0f;
     public virtual bool IsEncumbered() => false;
     public Vector3 GetMoveDir() => m_moveDir;
-    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public bool IsOwner() => !m_nview || !m_nview.IsValid() || m_nview.IsOwner();
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public float GetRadius() => 0.5f;
@@ -370,8 +368,6 @@ public class Humanoid : Character
             if (item != null) mods.Apply(item.m_shared.m_damageModifiers);
     }
 
-    public float GetBodyArmor() => new[] { m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem }.Where(i => i != null).Sum(i => i.GetArmor());
-
     // Starts the current weapon's attack, paying its stamina, eitr and health cost; false when none starts.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
@@ -403,9 +399,6 @@ public class Player : Humanoid
 {
     public class MinorActionData
     {
-        public enum ActionType { Equip, Unequip, Reload }
-        public ActionType m_type;
-        public ItemDrop.ItemData m_item;
         public string m_progressText = "";
         public float m_time;
         public float m_duration;
@@ -487,8 +480,6 @@ public class Player : Humanoid
         UpdateStealth(dt);
     }
 
-    public static List<Player> GetAllPlayers() => s_players;
-
     public void SetLocalPlayer() => m_localPlayer = this;
 
     public override bool IsPlayer() => true;
@@ -509,9 +500,6 @@ public class Player : Humanoid
     public override bool HaveStamina(float amount = 0f) => m_stamina >= amount;
     public override void UseStamina(float stamina) => m_stamina = Mathf.Max(0f, m_stamina - stamina);
     public override void AddStamina(float v) => m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + v);
-    public float GetMaxEitr() => m_maxEitr;
-    public float GetEitr() => m_eitr;
-    public void SetMaxEitr(float eitr) { m_maxEitr = eitr; m_eitr = Mathf.Min(m_eitr, eitr); }
     public override bool HaveEitr(float amount = 0f) => m_eitr >= amount;
     public override void UseEitr(float eitr) => m_eitr = Mathf.Max(0f, m_eitr - eitr);
     public override void AddEitr(float v) => m_eitr = Mathf.Min(m_maxEitr, m_eitr + v);
@@ -540,8 +528,6 @@ public class Player : Humanoid
 
     // Crouch is toggled by the crouch control; running keeps the player from crouching while it stays toggled.
     public override bool IsCrouching() => m_crouchToggled && !m_run && !InAttack() && !InDodge();
-
-    public bool IsBlocking() => m_blocking;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool secondaryAttack, bool block, bool jump, bool crouch, bool run, bool dodge)
@@ -740,12 +726,8 @@ public class Skills : MonoBehaviour
 public class ZSyncAnimation : MonoBehaviour
 {
     public readonly List<string> m_triggers = new List<string>();
-    readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
 
     public void SetTrigger(string name) => m_triggers.Add(name);
-    public void SetBool(string name, bool value) => m_values[name] = value;
-    public void SetFloat(string name, float value) => m_values[name] = value;
-    public bool GetBool(string name) => m_values.TryGetValue(name, out var v) && v is bool b && b;
 }
 
 // Creature awareness: alerted once it has been hit or has noticed a foe.

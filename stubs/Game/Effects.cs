@@ -95,27 +95,17 @@ public class StatusEffect : ScriptableObject
 
     public void ResetTime() => m_time = 0f;
     public float GetDuration() => m_time;
-    public float GetRemaningTime() => m_ttl - m_time;
-    public Character GetCharacter() => m_character;
-    public virtual string GetTooltipString() => m_tooltip;
     public virtual bool CanAdd(Character character) => true;
 
-    public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
-    public virtual void ModifyEitrRegen(ref float eitrRegen) { }
     public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
     public virtual void ModifyRaiseSkill(Skills.SkillType skill, ref float value) { }
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
-    public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
-    public virtual void ModifyNoise(float baseNoise, ref float noise) { }
     public virtual void ModifyStealth(float baseStealth, ref float stealth) { }
     public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit) { }
-    public virtual void ModifyRunStaminaDrain(float baseDrain, ref float drain) { }
-    public virtual void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
     public virtual void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
-    public virtual void ModifyMaxFallSpeed(float baseMaxFallSpeed, ref float maxFallSpeed) { }
     public virtual void OnDamaged(HitData hit, Character attacker) { }
 }
 
@@ -128,7 +118,6 @@ public class SE_Stats : StatusEffect
     public float m_eitrUpFront;
     public float m_healthRegenMultiplier = 1f;
     public float m_staminaRegenMultiplier = 1f;
-    public float m_eitrRegenMultiplier = 1f;
     public Skills.SkillType m_raiseSkill;
     public float m_raiseSkillModifier;
     public Skills.SkillType m_modifyAttackSkill;
@@ -165,9 +154,7 @@ public class SE_Stats : StatusEffect
         else m_character.Damage(new HitData(-m_healthPerTick) { m_hitType = HitData.HitType.Self });
     }
 
-    public override void ModifyHealthRegen(ref float regenMultiplier) => regenMultiplier *= m_healthRegenMultiplier;
     public override void ModifyStaminaRegen(ref float staminaRegen) => staminaRegen *= m_staminaRegenMultiplier;
-    public override void ModifyEitrRegen(ref float eitrRegen) => eitrRegen *= m_eitrRegenMultiplier;
     public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers) => modifiers.Apply(m_mods);
 
     public override void ModifyRaiseSkill(Skills.SkillType skill, ref float value)
@@ -177,13 +164,8 @@ public class SE_Stats : StatusEffect
     }
 
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) => speed += baseSpeed * m_speedModifier;
-    public override void ModifyJump(Vector3 baseJump, ref Vector3 jump) =>
-        jump += new Vector3(baseJump.x * m_jumpModifier.x, baseJump.y * m_jumpModifier.y, baseJump.z * m_jumpModifier.z);
-    public override void ModifyNoise(float baseNoise, ref float noise) => noise += baseNoise * m_noiseModifier;
     public override void ModifyStealth(float baseStealth, ref float stealth) => stealth += baseStealth * m_stealthModifier;
     public override void ModifyMaxCarryWeight(float baseLimit, ref float limit) => limit += m_addMaxCarryWeight;
-    public override void ModifyRunStaminaDrain(float baseDrain, ref float drain) => drain += baseDrain * m_runStaminaDrainModifier;
-    public override void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse) => staminaUse += baseStaminaUse * m_sneakStaminaUseModifier;
     public override void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse) => staminaUse += baseStaminaUse * m_attackStaminaUseModifier;
 
     public override void ModifyAttack(Skills.SkillType skill, ref HitData hitData)
@@ -193,11 +175,6 @@ public class SE_Stats : StatusEffect
     }
 
     public override void ModifyFallDamage(float baseDamage, ref float damage) => damage = Mathf.Max(0f, damage + baseDamage * m_fallDamageModifier);
-
-    public override void ModifyMaxFallSpeed(float baseMaxFallSpeed, ref float maxFallSpeed)
-    {
-        if (m_maxMaxFallSpeed > 0f && maxFallSpeed > m_maxMaxFallSpeed) maxFallSpeed = m_maxMaxFallSpeed;
-    }
 }
 
 // Absorbs incoming damage until used up or timed out.
@@ -363,22 +340,15 @@ public class SEMan
         foreach (var se in m_statusEffects.ToArray()) se.OnDamaged(hit, attacker);
     }
 
-    public void ModifyHealthRegen(ref float regenMultiplier) { foreach (var se in m_statusEffects) se.ModifyHealthRegen(ref regenMultiplier); }
     public void ModifyStaminaRegen(ref float staminaRegen) { foreach (var se in m_statusEffects) se.ModifyStaminaRegen(ref staminaRegen); }
-    public void ModifyEitrRegen(ref float eitrRegen) { foreach (var se in m_statusEffects) se.ModifyEitrRegen(ref eitrRegen); }
     public void ApplyDamageMods(ref HitData.DamageModifiers mods) { foreach (var se in m_statusEffects) se.ModifyDamageMods(ref mods); }
     public void ModifyRaiseSkill(Skills.SkillType skill, ref float value) { foreach (var se in m_statusEffects) se.ModifyRaiseSkill(skill, ref value); }
     public void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { foreach (var se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, character, dir); }
-    public void ModifyJump(Vector3 baseJump, ref Vector3 jump) { foreach (var se in m_statusEffects) se.ModifyJump(baseJump, ref jump); }
-    public void ModifyNoise(float baseNoise, ref float noise) { foreach (var se in m_statusEffects) se.ModifyNoise(baseNoise, ref noise); }
     public void ModifyStealth(float baseStealth, ref float stealth) { foreach (var se in m_statusEffects) se.ModifyStealth(baseStealth, ref stealth); }
     public void ModifyMaxCarryWeight(float baseLimit, ref float limit) { foreach (var se in m_statusEffects) se.ModifyMaxCarryWeight(baseLimit, ref limit); }
-    public void ModifyRunStaminaDrain(float baseDrain, ref float drain) { foreach (var se in m_statusEffects) se.ModifyRunStaminaDrain(baseDrain, ref drain); }
-    public void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse) { foreach (var se in m_statusEffects) se.ModifySneakStaminaUsage(baseStaminaUse, ref staminaUse); }
     public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse) { foreach (var se in m_statusEffects) se.ModifyAttackStaminaUsage(baseStaminaUse, ref staminaUse); }
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (var se in m_statusEffects) se.ModifyAttack(skill, ref hitData); }
     public void ModifyFallDamage(float baseDamage, ref float damage) { foreach (var se in m_statusEffects) se.ModifyFallDamage(baseDamage, ref damage); }
-    public void ModifyMaxFallSpeed(float baseMaxFallSpeed, ref float maxFallSpeed) { foreach (var se in m_statusEffects) se.ModifyMaxFallSpeed(baseMaxFallSpeed, ref maxFallSpeed); }
 }
 
 [Serializable]
@@ -398,8 +368,6 @@ public class EffectList
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects() => m_effectPrefabs != null && Array.Exists(m_effectPrefabs, e => e != null && e.m_enabled && e.m_prefab);
 
     // Spawns each enabled effect prefab at the spot (under the parent when it attaches) and returns the instances.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)

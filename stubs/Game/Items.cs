@@ -35,7 +35,6 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
-        public int m_variant;
         public bool m_equipped;
         public Vector2i m_gridPos;
         public SharedData m_shared = new SharedData();
@@ -167,9 +166,6 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
 
-    public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
@@ -228,8 +224,6 @@ public class Inventory
     }
 
     public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
-
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
 
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 
@@ -427,8 +421,6 @@ public class HitData
 
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
 
-        public bool HaveDamage() => GetTotalDamage() > 0f;
-
         public void Modify(float multiplier)
         {
             m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier;
@@ -476,8 +468,6 @@ public class HitData
     public struct DamageModifiers
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-
-        public DamageModifiers Clone() => this;
 
         public void Apply(List<DamageModPair> modifiers)
         {
@@ -551,8 +541,6 @@ public class HitData
         var view = ZNetScene.instance.FindInstance(m_attacker);
         return view ? view.GetComponent<Character>() : null;
     }
-
-    public bool HaveAttacker() => GetAttacker();
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 

@@ -111,8 +111,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
     public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => $"{UserID}:{ID}";
 }
 
@@ -159,18 +157,14 @@ public class ZDO
 
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out var v) && v is T t ? t : defaultValue;
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
@@ -365,7 +359,6 @@ public class ZNet : MonoBehaviour
 
     // World time runs with the frame step's Time.time.
     public DateTime GetTime() => WorldStart.AddTicks((long)((double)Time.time * TimeSpan.TicksPerSecond));
-    public bool IsServer() => true;
 }
 
 public enum GlobalKeys { NoTeleport }
@@ -577,5 +570,4 @@ public class Trader : MonoBehaviour
 
 public class EffectFade : MonoBehaviour
 {
-    public float m_fadeDuration = 1f;
 }

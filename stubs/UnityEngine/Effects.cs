@@ -39,7 +39,6 @@ namespace UnityEngine
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -59,12 +58,6 @@ namespace UnityEngine
         internal MinMaxGradient m_colorOverLifetime = new MinMaxGradient(Color.white), m_trailColor = new MinMaxGradient(Color.white);
         internal ParticleSystemCustomDataMode[] m_customModes = new ParticleSystemCustomDataMode[2];
         internal MinMaxGradient[] m_customColors = new MinMaxGradient[2];
-        [NonSerialized] bool _played, _stopped;
-
-        public bool isPlaying => (_played || m_playOnAwake) && !_stopped && gameObject.activeInHierarchy;
-        public void Play() { _played = true; _stopped = false; }
-        public void Stop() => _stopped = true;
-        public void Clear() { }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -135,8 +128,6 @@ namespace UnityEngine
             internal CustomDataModule(ParticleSystem ps) { this.ps = ps; }
             public bool enabled { get => ps.m_customData; set => ps.m_customData = value; }
             public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => ps.m_customModes[(int)stream];
-            public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => ps.m_customModes[(int)stream] = mode;
-            public MinMaxGradient GetColor(ParticleSystemCustomData stream) => ps.m_customColors[(int)stream];
             public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => ps.m_customColors[(int)stream] = gradient;
         }
 

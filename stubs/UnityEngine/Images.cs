@@ -82,13 +82,6 @@ namespace UnityEngine
             for (int r = 0; r < blockHeight; r++) Array.Copy(pixels, (y + r) * width + x, block, r * blockWidth, blockWidth);
             return block;
         }
-        public Color32[] GetPixels32()
-        {
-            CheckReadable();
-            var c = new Color32[pixels.Length];
-            for (int i = 0; i < c.Length; i++) c[i] = pixels[i];
-            return c;
-        }
         public void SetPixel(int x, int y, Color color)
         {
             CheckReadable();
@@ -99,13 +92,6 @@ namespace UnityEngine
             CheckReadable();
             if (colors == null || colors.Length != pixels.Length)
                 throw new ArgumentException($"SetPixels on '{name}' needs {pixels.Length} colours, got {colors?.Length ?? 0}");
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = Stored(colors[i]);
-        }
-        public void SetPixels32(Color32[] colors)
-        {
-            CheckReadable();
-            if (colors == null || colors.Length != pixels.Length)
-                throw new ArgumentException($"SetPixels32 on '{name}' needs {pixels.Length} colours, got {colors?.Length ?? 0}");
             for (int i = 0; i < pixels.Length; i++) pixels[i] = Stored(colors[i]);
         }
         // Pixels live on the CPU side only, so there is nothing to upload.
@@ -159,7 +145,6 @@ namespace UnityEngine
             Allocate(width, height);
         }
 
-        public bool Create() => true;
         // The contents are dropped; the size stays.
         public void Release() => pixels = new Color[width * height];
 

@@ -24,7 +24,6 @@ namespace UnityEngine
         Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
         Vector4[] _tangents = new Vector4[0];
         Vector2[] _uv = new Vector2[0];
-        Color[] _colors = new Color[0];
         BoneWeight[] _boneWeights = new BoneWeight[0];
         Matrix4x4[] _bindposes = new Matrix4x4[0];
         List<int[]> _subMeshes = new List<int[]> { new int[0] };
@@ -40,9 +39,7 @@ namespace UnityEngine
         static T[] Copy<T>(IEnumerable<T> data) => data == null ? new T[0] : data.ToArray();
         public Vector3[] vertices { get => Get(_vertices); set => _vertices = Copy(value); }
         public Vector3[] normals { get => Get(_normals); set => _normals = Copy(value); }
-        public Vector4[] tangents { get => Get(_tangents); set => _tangents = Copy(value); }
         public Vector2[] uv { get => Get(_uv); set => _uv = Copy(value); }
-        public Color[] colors { get => Get(_colors); set => _colors = Copy(value); }
         public BoneWeight[] boneWeights { get => Get(_boneWeights); set => _boneWeights = Copy(value); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])_bindposes.Clone(); set => _bindposes = Copy(value); }
         public int[] triangles
@@ -76,33 +73,12 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => _readable ? (int[])_subMeshes[submesh].Clone() : new int[0];
         public uint GetIndexCount(int submesh) => (uint)_subMeshes[submesh].Length;
 
-        public void Clear()
-        {
-            _vertices = new Vector3[0]; _normals = new Vector3[0]; _tangents = new Vector4[0]; _uv = new Vector2[0];
-            _colors = new Color[0]; _boneWeights = new BoneWeight[0]; _subMeshes = new List<int[]> { new int[0] };
-        }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) _readable = false; }
-
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
             Vector3 min = _vertices[0], max = _vertices[0];
             foreach (var v in _vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             bounds = new Bounds((min + max) * 0.5f, max - min);
-        }
-
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            foreach (var tris in _subMeshes)
-                for (int i = 0; i + 2 < tris.Length; i += 3)
-                {
-                    int a = tris[i], b = tris[i + 1], c = tris[i + 2];
-                    var face = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
-                    n[a] += face; n[b] += face; n[c] += face;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
         }
 
         public void RecalculateTangents()
@@ -139,7 +115,7 @@ namespace UnityEngine
         {
             var m = new Mesh
             {
-                _vertices = _vertices, _normals = _normals, _tangents = _tangents, _uv = _uv, _colors = _colors,
+                _vertices = _vertices, _normals = _normals, _tangents = _tangents, _uv = _uv,
                 _boneWeights = _boneWeights, _bindposes = _bindposes, _subMeshes = _subMeshes.ToList(),
                 _readable = _readable, indexFormat = indexFormat, bounds = bounds
             };
@@ -192,9 +168,6 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public string[] shaderKeywords { get => _keywords.ToArray(); set => _keywords = new HashSet<string>(value ?? new string[0]); }
     }
 
     public sealed class MeshFilter : Component
@@ -205,31 +178,15 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] _materials = new Material[0];
-        [NonSerialized] bool _instanced;
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 
         public Material sharedMaterial
         {
             get => _materials.Length > 0 ? _materials[0] : null;
-            set { if (_materials.Length == 0) _materials = new[] { value }; else { _materials = (Material[])_materials.Clone(); _materials[0] = value; } _instanced = false; }
+            set { if (_materials.Length == 0) _materials = new[] { value }; else { _materials = (Material[])_materials.Clone(); _materials[0] = value; } }
         }
-        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set { _materials = (Material[])(value ?? new Material[0]).Clone(); _instanced = false; } }
-        // Reading material(s) gives this renderer its own copies once, as the engine does.
-        public Material[] materials
-        {
-            get
-            {
-                if (!_instanced)
-                {
-                    _materials = _materials.Select(m => m ? new Material(m) { name = m.name + " (Instance)" } : m).ToArray();
-                    _instanced = true;
-                }
-                return (Material[])_materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set { _materials = (Material[])(value ?? new Material[0]).Clone(); } }
 
         internal virtual Bounds LocalBounds(out Transform space) { space = transform; return new Bounds(Vector3.zero, Vector3.zero); }
         public Bounds bounds
@@ -321,8 +278,6 @@ namespace UnityEngine
     public sealed class LODGroup : Component
     {
         LOD[] _lods = new LOD[0];
-        public int lodCount => _lods.Length;
         public LOD[] GetLODs() => _lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone())).ToArray();
-        public void SetLODs(LOD[] lods) => _lods = lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone())).ToArray();
     }
 }
