@@ -93,9 +93,7 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
         Object.DontDestroyOnLoad(holder);
         s_holder = holder.transform;
 
-        var fx = Prefab("vfx_HitSparks");
-        Particles(fx.transform, "sparks", new Color(1f, 0.8f, 0.4f), "gnista");
-        var hitFx = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = fx } } };
+        var hitFx = Fx("vfx_HitSparks", "sparks", new Color(1f, 0.8f, 0.4f), "gnista");
 
         foreach (var row in Rows(ItemTable)) Items.Add(Item(row[0], row[1], row.Length > 2 ? row[2] : "", hitFx));
         Prefabs.AddRange(Items);
@@ -192,6 +190,7 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
         smr.sharedMesh = mesh;
         var material = MaterialOf(name + "_worn", colour);
         material.SetColor("_EmissionColor", type == IT.Chest ? colour * 0.3f : Color.black);
+        material.SetTexture("_BumpMap", Texture(name + "_bump", new Color(0.5f, 0.5f, 1f), 16));
         if (type == IT.Shoulder)
         {
             material.SetFloat("_Cull", 0f);
@@ -218,6 +217,11 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
         Particles(fire, "sparks", new Color(1f, 0.8f, 0.3f), "gnista_sword");
         Particles(fire, "smoke", new Color(0.2f, 0.2f, 0.2f), "smoke_soft");
         Lamp(fire, "glow", new Color(1f, 0.5f, 0.1f));
+        // Legs with the flametal's glow on them.
+        var flametal = Find("ArmorFlametalLegs").transform.Find("attach_skin");
+        Particles(flametal, "embers", new Color(1f, 0.45f, 0.1f), "ember");
+        Lamp(flametal, "glow", new Color(1f, 0.45f, 0.1f));
+        Shared("Iron").m_teleportable = false; // ore stays behind at a portal
 
         // Two knives: loose in the attach bone, skinned for the hands, crossed on the back.
         var knives = Find("KnifeSkollAndHati");
@@ -242,10 +246,12 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
         var skeleton = Creature("Skeleton_Friendly", "$enemy_skeleton", 40f);
         skeleton.AddComponent<Tameable>();
         // Plain creatures to fight: an undead one and a forest monster.
+        var backstab = Fx("fx_backstab", "blood", new Color(0.6f, 0f, 0f), "blood");
         foreach (var (creature, faction) in new[] { ("Draugr", Character.Faction.Undead), ("Greydwarf", Character.Faction.ForestMonsters) })
         {
             var monster = Creature(creature, "$enemy_" + creature.ToLowerInvariant(), 100f);
             monster.GetComponent<Character>().m_faction = faction;
+            monster.GetComponent<Character>().m_backstabHitEffects = backstab;
             monster.AddComponent<MonsterAI>();
         }
         var summon = Projectile("staff_skeleton_projectile", "", 0f);
@@ -332,6 +338,7 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
     private static GameObject Creature(string name, string displayName, float health)
     {
         var go = Figure(name);
+        go.layer = LayerMask.NameToLayer("character");
         var character = go.AddComponent<Humanoid>();
         character.m_name = displayName;
         character.m_health = health;
@@ -342,7 +349,7 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
     {
         var go = Prefab(name);
         go.AddComponent<ZNetView>();
-        go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 1.8f, 0.4f);
+        Body(go);
         Model(Child(go.transform, "Visual"), "body", Box(new Vector3(0.5f, 1.8f, 0.4f)), MaterialOf(name, ColourOf(name)));
         return go;
     }
@@ -403,7 +410,8 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
     {
         var go = Prefab("Player");
         go.AddComponent<ZNetView>();
-        go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 1.8f, 0.4f);
+        go.layer = LayerMask.NameToLayer("character");
+        Body(go);
         var visual = Child(go.transform, "Visual");
         var bones = new Dictionary<string, Transform> { ["Armature"] = Child(visual, "Armature") };
         foreach (var (bone, parent, at) in Skeleton)
@@ -428,7 +436,9 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
         smr.rootBone = bones["Hips"];
         smr.sharedMaterial = MaterialOf("PlayerBody", new Color(0.85f, 0.7f, 0.6f));
         go.AddComponent<ZSyncAnimation>();
-        go.AddComponent<Player>();
+        var player = go.AddComponent<Player>();
+        player.m_baseEitr = 60f;
+        player.m_dodgeEffects = Fx("vfx_dodge", "dust", new Color(0.7f, 0.65f, 0.55f), "dust");
         var vis = go.AddComponent<VisEquipment>();
         vis.m_bodyModel = smr;
         vis.m_leftHand = Child(bones["LeftHand"], "LeftHand_Attach");
@@ -440,6 +450,21 @@ StaffLightning piece_magetable Eitr:16,Thunderstone:1; MeadHealthMinor - Bloodba
     }
 
     // ---- building blocks ----
+
+    // A body's collider, standing on the ground.
+    private static void Body(GameObject go)
+    {
+        var box = go.AddComponent<BoxCollider>();
+        (box.size, box.center) = (new Vector3(0.5f, 1.8f, 0.4f), new Vector3(0f, 0.9f, 0f));
+    }
+
+    // An effect prefab of one particle system, as an effect list.
+    private static EffectList Fx(string name, string particles, Color colour, string material)
+    {
+        var fx = Prefab(name);
+        Particles(fx.transform, particles, colour, material);
+        return new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = fx } } };
+    }
 
     // Where a bone rests in the body's space (the skeleton's offsets summed up to the root).
     private static Vector3 Rest(string bone)

@@ -241,6 +241,8 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetLeftItem() => m_leftItem;
+    // The hand item put away, worn on the back.
+    internal ItemDrop.ItemData GetBackItem() => m_hiddenRightItem ?? m_hiddenLeftItem;
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem }.Contains(item);
 
@@ -410,6 +412,9 @@ public class Player : Humanoid
     public float m_maxCarryWeight = 300f;
     public float m_baseStamina = 50f;
     public float m_staminaRegen = 6f;
+    // Eitr the player has without food, and how fast it comes back.
+    public float m_baseEitr;
+    public float m_eitrRegen = 2f;
     public float m_dodgeStaminaUsage = 10f;
     public EffectList m_dodgeEffects = new EffectList();
     public GameObject m_tombstone;
@@ -423,7 +428,7 @@ public class Player : Humanoid
     protected bool m_crouchToggled;
     protected bool m_run;
     protected bool m_blocking;
-    protected float m_stealthFactor;
+    protected float m_stealthFactor = 1f;
     protected bool m_dodgeInvincible;
     protected float m_dodgeTimer;
     protected bool m_inBed;
@@ -442,6 +447,7 @@ public class Player : Humanoid
         m_faction = Faction.Players;
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         m_stamina = m_baseStamina;
+        m_eitr = m_maxEitr = m_baseEitr;
         m_inventory.m_onChanged = UpdateKnownMaterials;
         if (m_nview)
         {
@@ -470,7 +476,11 @@ public class Player : Humanoid
         if (m_dodgeTimer <= 0f) m_dodgeInvincible = false;
         var regen = 1f;
         m_seman.ModifyStaminaRegen(ref regen);
-        if (!InAttack() && !InDodge()) m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + m_staminaRegen * regen * dt);
+        if (!InAttack() && !InDodge())
+        {
+            m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + m_staminaRegen * regen * dt);
+            m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * dt);
+        }
         if (m_actionQueue.Count > 0)
         {
             var action = m_actionQueue[0];
@@ -500,6 +510,7 @@ public class Player : Humanoid
     public override bool HaveStamina(float amount = 0f) => m_stamina >= amount;
     public override void UseStamina(float stamina) => m_stamina = Mathf.Max(0f, m_stamina - stamina);
     public override void AddStamina(float v) => m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + v);
+    public float GetEitr() => m_eitr;
     public override bool HaveEitr(float amount = 0f) => m_eitr >= amount;
     public override void UseEitr(float eitr) => m_eitr = Mathf.Max(0f, m_eitr - eitr);
     public override void AddEitr(float v) => m_eitr = Mathf.Min(m_maxEitr, m_eitr + v);
@@ -752,6 +763,17 @@ public class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
+    public float m_viewRange = 30f;
+
+    // Notices a hostile player within view range, shrunk by how hidden the player is.
+    void Update()
+    {
+        var self = GetComponent<Character>();
+        foreach (var c in Character.GetAllCharacters())
+            if (c is Player player && !player.IsDead() && IsEnemy(self, player)
+                && Vector3.Distance(player.transform.position, transform.position) <= m_viewRange * player.GetStealthFactor())
+                Alert();
+    }
 }
 
 // A tamed creature; its level can follow its owner's skill.
@@ -795,8 +817,12 @@ public class VisEquipment : MonoBehaviour
     int m_currentLegItemHash;
     int m_currentShoulderItemHash;
     int m_currentUtilityItemHash;
+    int m_currentBackItemHash;
     GameObject m_rightItemInstance;
     GameObject m_leftItemInstance;
+    GameObject m_backItemInstance;
+    List<GameObject> m_rightSkinInstances;
+    List<GameObject> m_leftSkinInstances;
     GameObject m_helmetItemInstance;
     List<GameObject> m_chestItemInstances;
     List<GameObject> m_legItemInstances;
@@ -823,8 +849,10 @@ public class VisEquipment : MonoBehaviour
             var item = worn.Find(i => types.Contains(i.m_shared.m_itemType) && i.m_dropPrefab);
             return item != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
         }
-        m_wanted["right"] = h.GetRightItem() != null && h.GetRightItem().m_dropPrefab ? h.GetRightItem().m_dropPrefab.name.GetStableHashCode() : 0;
-        m_wanted["left"] = h.GetLeftItem() != null && h.GetLeftItem().m_dropPrefab ? h.GetLeftItem().m_dropPrefab.name.GetStableHashCode() : 0;
+        int HashOf(ItemDrop.ItemData item) => item != null && item.m_dropPrefab ? item.m_dropPrefab.name.GetStableHashCode() : 0;
+        m_wanted["right"] = HashOf(h.GetRightItem());
+        m_wanted["left"] = HashOf(h.GetLeftItem());
+        m_wanted["back"] = HashOf(h.GetBackItem());
         m_wanted["helmet"] = Hash(new[] { ItemDrop.ItemData.ItemType.Helmet });
         m_wanted["chest"] = Hash(new[] { ItemDrop.ItemData.ItemType.Chest });
         m_wanted["legs"] = Hash(new[] { ItemDrop.ItemData.ItemType.Legs });
@@ -841,14 +869,20 @@ public class VisEquipment : MonoBehaviour
         if (m_currentRightItemHash != Want("right"))
         {
             if (m_rightItemInstance) Destroy(m_rightItemInstance);
-            m_currentRightItemHash = Want("right");
+            UpdateArmor(ref m_currentRightItemHash, ref m_rightSkinInstances, Want("right"));
             m_rightItemInstance = AttachItem(m_currentRightItemHash, m_rightHand);
         }
         if (m_currentLeftItemHash != Want("left"))
         {
             if (m_leftItemInstance) Destroy(m_leftItemInstance);
-            m_currentLeftItemHash = Want("left");
+            UpdateArmor(ref m_currentLeftItemHash, ref m_leftSkinInstances, Want("left"));
             m_leftItemInstance = AttachItem(m_currentLeftItemHash, m_leftHand);
+        }
+        if (m_currentBackItemHash != Want("back"))
+        {
+            if (m_backItemInstance) Destroy(m_backItemInstance);
+            m_currentBackItemHash = Want("back");
+            m_backItemInstance = AttachItem(m_currentBackItemHash, m_backMelee, "attach_back");
         }
         if (m_currentHelmetItemHash != Want("helmet"))
         {
@@ -872,18 +906,18 @@ public class VisEquipment : MonoBehaviour
 
     static GameObject ItemPrefab(int itemHash) => itemHash != 0 && ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(itemHash) : null;
 
-    // The item's "attach" child, copied into the joint (or the visual root when there is none).
-    GameObject AttachItem(int itemHash, Transform joint)
+    // The item's "attach" child (or another), copied into the joint (or the visual root when there is none).
+    GameObject AttachItem(int itemHash, Transform joint, string child = "attach")
     {
         var prefab = ItemPrefab(itemHash);
-        var attach = prefab ? prefab.transform.Find("attach") : null;
+        var attach = prefab ? prefab.transform.Find(child) : null;
         if (!attach) return null;
         var go = Instantiate(attach.gameObject, joint ? joint : m_visual.transform, false);
         go.SetActive(true);
         return go;
     }
 
-    // The item's "attach_skin" children, copied onto the body.
+    // The item's "attach_skin" children, copied onto the body, and its "attach_<bone>" pieces onto that body bone.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private List<GameObject> AttachArmor(int itemHash)
     {
@@ -892,8 +926,9 @@ public class VisEquipment : MonoBehaviour
         if (!prefab) return made;
         foreach (Transform child in prefab.transform)
         {
-            if (child.name != "attach_skin") continue;
-            var go = Instantiate(child.gameObject, m_visual.transform, false);
+            if (!child.name.StartsWith("attach_") || child.name == "attach_back") continue;
+            var bone = child.name == "attach_skin" || !m_bodyModel ? null : m_bodyModel.bones.FirstOrDefault(b => b && b.name == child.name.Substring(7));
+            var go = Instantiate(child.gameObject, bone ? bone : m_visual.transform, false);
             go.SetActive(true);
             // Skinned pieces share the body's bone order, so they follow the wearer's bones.
             if (m_bodyModel)

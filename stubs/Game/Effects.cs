@@ -160,7 +160,7 @@ public class SE_Stats : StatusEffect
     public override void ModifyRaiseSkill(Skills.SkillType skill, ref float value)
     {
         if (m_raiseSkill != Skills.SkillType.None && (m_raiseSkill == Skills.SkillType.All || m_raiseSkill == skill))
-            value += m_raiseSkillModifier;
+            value += value * m_raiseSkillModifier;
     }
 
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) => speed += baseSpeed * m_speedModifier;

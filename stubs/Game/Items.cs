@@ -348,6 +348,7 @@ public class Attack
         {
             // Melee: the target if given, else everyone in reach in front.
             var targets = m_target ? new List<Character> { m_target } : Character.GetAllCharacters();
+            var hits = 0;
             foreach (var c in targets.ToArray())
             {
                 if (!c || c == m_character || c.IsDead()) continue;
@@ -358,10 +359,16 @@ public class Attack
                 h.m_dir = to.normalized;
                 m_hitEffect.Create(h.m_point, Quaternion.identity);
                 c.Damage(h);
+                hits++;
                 if (m_spawnOnHit) Object.Instantiate(m_spawnOnHit, h.m_point, Quaternion.identity);
             }
+            // A swing that hits trains the weapon's skill and fills the adrenaline bar; a miss does neither.
+            if (hits > 0 && m_character is Player player)
+            {
+                player.GetSkills().RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
+                if (m_attackAdrenaline > 0f) player.AddAdrenaline(m_attackAdrenaline);
+            }
         }
-        if (m_attackAdrenaline > 0f && m_character is Player player) player.AddAdrenaline(m_attackAdrenaline);
     }
 
     HitData MakeHit(bool ranged)

@@ -94,6 +94,10 @@ public class ArmorSetTests : IDisposable
         Material Worn(string p) => ObjectDB.instance.GetItemPrefab(p).transform.Find("attach_skin").GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMaterials[0];
         Assert.Equal((tint, glow * 2.5f), (Worn(Plate[1]).GetColor("_Color"), Worn(Plate[1]).GetColor("_EmissionColor")));
         Assert.Equal(Color.black, Worn(Plate[2]).GetColor("_EmissionColor"));
+        // The greaves' light and particles glow in Glow.
+        var greaves = World.Item(Plate[2]).Prefab;
+        Assert.Equal(new[] { glow, glow }, greaves.GetComponentsInChildren<Light>(true).Select(l => l.color)
+            .Concat(greaves.GetComponentsInChildren<ParticleSystem>(true).Select(p => p.main.startColor.color)));
     }
 
     [Fact]
@@ -255,6 +259,8 @@ public class ArmorSetTests : IDisposable
         World.Step(60);
         // Crouched: 25% faster and 40% less seen than the crouch's 0.5.
         Assert.Equal((2.5f, 0.3f), (Speed(), R(P.GetStealthFactor())));
+        // Creatures see him at 30 m times that factor, not beyond.
+        Assert.Equal((true, false), (World.Noticed(8.5f), World.Noticed(9.5f)));
         Controls(true); // running with crouch still toggled: the game would let the factor rise
         World.Step(30);
         Assert.Equal((false, 0.3f, 0.3f), (P.IsCrouching(), R(P.GetStealthFactor()), R(P.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_stealth))));
@@ -267,7 +273,8 @@ public class ArmorSetTests : IDisposable
     public void EagleVisionShadesHostilesInRangeWhileCrouched()
     {
         var legs = Wear(Hood.Take(3).ToArray())[2];
-        Character near = Spawn(0f, 5f), starred = Spawn(3f, 5f);
+        // Another creature in front of the near one does not hide it.
+        Character near = Spawn(0f, 5f), starred = Spawn(3f, 5f), inFront = Spawn(0f, 2.5f);
         starred.SetLevel(2);
         Material Look(Character c) => c.GetComponentInChildren<MeshRenderer>().sharedMaterial;
         Material own = Look(near), ownStarred = Look(starred);
@@ -316,7 +323,8 @@ public class ArmorSetTests : IDisposable
         Assert.Equal((false, true), (Fall(5f), P.GetHealth() < full));
         P.SetHealth(full);
         P.EquipItem(cape);
-        Assert.Equal((false, true, full), (Fall(4f), Fall(5f), P.GetHealth()));
+        int dust = Count("vfx_dodge");
+        Assert.Equal((false, true, full, dust + 1), (Fall(4f), Fall(5f), P.GetHealth(), Count("vfx_dodge")));
         P.m_maxCarryWeight = 0f;
         Assert.False(Fall(6f));
         P.m_maxCarryWeight = carry;
@@ -329,7 +337,6 @@ public class ArmorSetTests : IDisposable
     {
         if (health > 0f) { target.m_health = health; target.m_boss = boss; target.SetLevel(level); }
         target.SetHealth(target.GetMaxHealth());
-        target.GetBaseAI().SetAlerted(false);
         float before = target.GetHealth();
         target.Damage(Hit(SK.Unarmed));
         return R(before - target.GetHealth() - 1f);
@@ -342,10 +349,9 @@ public class ArmorSetTests : IDisposable
     {
         Wear(Hood);
         var target = Spawn(0f, 2f);
-        target.m_backstabHitEffects = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab("vfx_HitSparks") } } };
-        int sparks = Count("vfx_HitSparks");
+        int effects = Count("fx_backstab");
         target.Damage(Hit(SK.Unarmed));
-        Assert.Equal((true, sparks + 1), (target.IsDead(), Count("vfx_HitSparks")));
+        Assert.Equal((true, effects + 1), (target.IsDead(), Count("fx_backstab")));
     }
 
     [Fact]
@@ -363,7 +369,7 @@ public class ArmorSetTests : IDisposable
         Assert.Equal(new[] { 450f, 487.5f, 300f }, new[] { Assassinate(600f), Assassinate(1300f), Assassinate(2000f, 1, true) });
         // Not on a creature that has noticed the player, nor without the blades in hand or without Creed.
         var alerted = Spawn(0f, 3f);
-        alerted.GetBaseAI().Alert();
+        World.Step();
         alerted.Damage(Hit(SK.Unarmed));
         Assert.Equal(99f, alerted.GetHealth());
         Wear("SwordIron"); // in hand instead of the blades
@@ -379,9 +385,13 @@ public class ArmorSetTests : IDisposable
         Wear(Hood);
         Character giant = Spawn(0f, 2f), boss = Spawn(1f, 2f);
         Assert.Equal((300f, 200f), (Assassinate(giant, 600f), Assassinate(boss, 2000f, 1, true)));
+        // Hit, they have noticed him; the stand-in's creatures never calm down, so that is undone here.
+        void Unaware() { giant.GetBaseAI().SetAlerted(false); boss.GetBaseAI().SetAlerted(false); }
         Frame.Step(299f);
+        Unaware();
         Assert.Equal(0f, Assassinate(giant));
         Frame.Step(2f);
+        Unaware();
         Assert.Equal((300f, 0f), (Assassinate(giant), Assassinate(boss)));
     }
 }

@@ -178,22 +178,43 @@ public class CustomModelTests : IDisposable
         Assert.Equal(128f, Shared(item).m_icons[0].rect.width);
 
         // Per-bone files: inactive attach_ pieces with the vanilla material and layer; icon.png.
-        Put("BrotherhoodRobe/Spine1.obj", Box(null, "piece_0"));
+        Put("BrotherhoodRobe/Spine2.obj", Box(null, "piece_0"));
         Png("BrotherhoodRobe/icon.png", new Color(0.9f, 0.1f, 0.1f), 16);
         var source = Vanilla(World.Item("BrotherhoodRobe").SourceName).transform.Find("attach_skin");
         var robe = Fresh<Armor.BrotherhoodRobe>();
         Assert.Null(robe.Prefab.transform.Find("attach_skin"));
-        var piece = robe.Prefab.transform.Find("attach_Spine1").gameObject;
+        var piece = robe.Prefab.transform.Find("attach_Spine2").gameObject;
         Assert.Equal((false, source.gameObject.layer), (piece.activeSelf, piece.layer));
         Assert.Equal(source.GetComponentInChildren<Renderer>(true).sharedMaterial.shader, piece.GetComponent<Renderer>().sharedMaterial.shader);
         Near(new Color(0.9f, 0.1f, 0.1f), Shared(robe).m_icons[0].texture.GetPixel(15, 15));
+
+        // The live robe so reloaded and worn: its piece, active, on the wearer's Spine2 until the robe comes off.
+        var live = World.Item("BrotherhoodRobe");
+        var skin = live.Prefab.transform.Find("attach_skin");
+        skin.SetParent(Inactive("i10_robe").transform, false); // kept from the reload, put back after
+        _undo.Add(() => { Object.DestroyImmediate(live.Prefab.transform.Find("attach_Spine2").gameObject); skin.SetParent(live.Prefab.transform, false); });
+        RestoreLive(World.Item("ShardplateHelm"));
+        RestoreLive(live);
+        Host.Run("mw_reload");
+        var (player, worn) = (World.Player, World.Player.GetInventory().AddItem(live.Prefab, 1));
+        _undo.Add(() => player.GetInventory().RemoveItem(worn));
+        player.EquipItem(worn);
+        World.Step();
+        var spine2 = player.GetComponent<VisEquipment>().m_bodyModel.bones.First(b => b.name == "Spine2");
+        bool OnSpine2() => spine2.Cast<Transform>().Any(t => t.name.StartsWith("attach_Spine2") && t.gameObject.activeSelf && t.GetComponent<Renderer>());
+        Assert.True(OnSpine2());
+        player.UnequipItem(worn);
+        World.Step();
+        Assert.False(OnSpine2());
     }
 
     [Fact]
     public void PaintedTexturesLieOverClampedVanillaShading()
     {
         Png("textures/ShardplateBreastplate_MainTex.png", Grey(0.5f, 0.5f), 32);
+        Png("textures/ShardplateBreastplate_BumpMap.png", new Color(0.5f, 0.5f, 1f));
         var item = Fresh<Armor.ShardplateBreastplate>();
+        Assert.Contains(item.Prefab.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials), m => m.GetTexture("_BumpMap")?.name == "ShardplateBreastplate_BumpMap");
         var (paint, s) = (Shared(item).m_armorMaterial, "ShardplateBreastplate");
         var painted = paint.GetTexture("_MainTex");
         // Read once, on every recoloured material; opaque as the vanilla texture.

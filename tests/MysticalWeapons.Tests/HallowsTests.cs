@@ -90,15 +90,16 @@ namespace MysticalWeapons.Tests
             Assert.Same(lightning.m_attack.m_attackProjectile, shared.m_attack.m_attackProjectile);
             Assert.Same(roots.m_attack.m_spawnOnTrigger, shared.m_secondaryAttack.m_spawnOnTrigger);
             foreach (var a in new[] { shared.m_attack, shared.m_secondaryAttack })
-                Assert.Equal((0f, 10f, 0f, 0f), (a.m_attackEitr, a.m_attackStamina, a.m_attackHealth, a.m_attackHealthPercentage));
+                Assert.Equal((25f, 10f, 0f, 0f), (a.m_attackEitr, a.m_attackStamina, a.m_attackHealth, a.m_attackHealthPercentage));
             Assert.Equal((Skills.SkillType.ElementalMagic, false, 0.5f), (shared.m_skillType, shared.m_useDurability, shared.m_weight));
 
             var me = World.Player;
             var wand = Give(me, "ElderWand");
+            Frame.Step(30f); // the eitr pool full
             var stamina = me.GetStamina();
             Assert.True(me.StartAttack(null, true));
             Assert.Equal(roots.m_damages, wand.m_shared.m_damages);
-            Assert.Equal(stamina - 10f, me.GetStamina(), 3);
+            Assert.Equal((stamina - 10f, 60f - 25f), (me.GetStamina(), me.GetEitr()));
             World.Step();
             var spawned = Object.FindObjectsOfType<Aoe>().Single(a => !_before.Contains(a));
             Assert.Equal(20f, spawned.m_damage.m_poison);
@@ -113,6 +114,8 @@ namespace MysticalWeapons.Tests
             var bolt = Object.FindObjectsOfType<Projectile>().Single(p => !_before.Contains(p));
             Assert.StartsWith("staff_lightning_projectile", bolt.name);
             Assert.Equal(18f, bolt.m_damage.m_lightning);
+            // The pool is spent: no third cast.
+            Assert.False(me.StartAttack(null, false));
         }
 
         [Fact]
@@ -151,12 +154,13 @@ namespace MysticalWeapons.Tests
             Assert.True(Has(me, "SE_InvisibilityCloak"));
             Frame.Step(0.5f);
             Assert.NotEqual(0f, me.GetStealthFactor());
+            Assert.True(World.Noticed(10f));
             var renderers = me.GetComponentsInChildren<Renderer>(true).Where(r => !(r is ParticleSystemRenderer)).ToList();
             var own = renderers.ToDictionary(r => r, r => r.sharedMaterials);
             Assert.Contains(renderers, r => r != me.GetComponent<VisEquipment>().m_bodyModel); // the worn cloak
 
             Crouch();
-            Assert.Equal(0f, me.GetStealthFactor());
+            Assert.Equal((0f, false), (me.GetStealthFactor(), World.Noticed(10f)));
             Frame.Step(0.5f);
             var fade = Host.Plugin.Config.Bind("InvisibilityCloak", "FadeColor", Color.black).Value;
             Assert.All(renderers, r => Assert.All(r.sharedMaterials, m => Assert.Equal(fade, m.color)));

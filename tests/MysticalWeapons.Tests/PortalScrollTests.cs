@@ -178,11 +178,9 @@ namespace MysticalWeapons.Tests
             Assert.Contains("$msg_blocked", log);
             AssertNear(near, P.transform.position);
 
-            var iron = ObjectDB.instance.GetItemPrefab("Iron");
-            var ore = Inv.AddItem(iron, 1);
-            iron.GetComponent<ItemDrop>().m_itemData.m_shared.m_teleportable = false;
+            var ore = Inv.AddItem(ObjectDB.instance.GetItemPrefab("Iron"), 1);
             try { log = World.Capture(() => Enter(near)); }
-            finally { iron.GetComponent<ItemDrop>().m_itemData.m_shared.m_teleportable = true; Inv.RemoveItem(ore); }
+            finally { Inv.RemoveItem(ore); }
             Assert.Contains("$msg_noteleport", log);
             AssertNear(near, P.transform.position);
         }

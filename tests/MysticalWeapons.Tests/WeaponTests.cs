@@ -48,11 +48,12 @@ public class WeaponTests : IDisposable
         World.Step();
     }
 
-    // A creature x to the side and z ahead of the player, already alerted (no backstab).
+    // A creature x to the side and z ahead of the player, which notices him in its first frame (no backstab).
     private static Character Spawn(string name, float x, float z)
     {
         var go = Object.Instantiate(ZNetScene.instance.GetPrefab(name), P.transform.position + new Vector3(x, 0f, z), Quaternion.identity);
-        go.GetComponent<BaseAI>().SetAlerted(true);
+        World.Step();
+        Assert.True(go.GetComponent<BaseAI>().IsAlerted());
         return go.GetComponent<Character>();
     }
 
@@ -85,12 +86,17 @@ public class WeaponTests : IDisposable
         Assert.Equal(("A good day to die", 30f, 50f, -0.5f, 1.2f, s.m_skillType),
             (fury.m_name, fury.m_ttl, fury.m_staminaUpFront, fury.m_attackStaminaUseModifier, fury.m_damageModifier, fury.m_modifyAttackSkill));
 
+        // A swing at nothing adds none; one that hits adds HitAdrenaline.
         Equip("Batleth");
         P.AddAdrenaline(-1000f);
-        P.AddStamina(100f);
-        Assert.True(P.StartAttack(null, false));
-        World.Step();
-        Assert.Equal(3f, P.GetAdrenaline());
+        foreach (var expected in new[] { 0f, 3f })
+        {
+            P.AddStamina(100f);
+            Assert.True(P.StartAttack(null, false));
+            World.Step();
+            Assert.Equal(expected, P.GetAdrenaline());
+            if (expected == 0f) Spawn("Greydwarf", 0f, 1.5f).SetLevel(2); // lives through the blow
+        }
     }
 
     [Fact]
@@ -355,13 +361,24 @@ public class WeaponTests : IDisposable
         finally { Thunderfury.LightningChance.Value = was; }
     }
 
+    // The skinned pair the player shows in hand, with the names of the bones it rides.
+    private static (SkinnedMeshRenderer, string[]) InHand(string name)
+    {
+        var hands = P.GetComponentsInChildren<SkinnedMeshRenderer>().Single(r => r.name == name + "_hands");
+        Assert.All(hands.bones, b => Assert.Contains(b, P.GetComponent<VisEquipment>().m_bodyModel.bones));
+        return (hands, hands.bones.Select(b => b.name).ToArray());
+    }
+
+    private static IEnumerable<Color> Aura(Transform holder) =>
+        holder.GetComponentsInChildren<ParticleSystem>(true).Where(p => p.name.StartsWith("fel_")).Select(p => p.main.startColor.color);
+
     [Fact]
     public void WarglaivesAreDualWieldedWithAFelAura()
     {
         var prefab = World.Item("WarglaivesOfAzzinoth").Prefab;
-        var skin = prefab.transform.Find("attach_skin");
-        Assert.Equal(new[] { "RightHand", "LeftHand" }, skin.GetComponentsInChildren<SkinBoneNames>(true).Select(b => b.Names.Single()));
-        var back = prefab.transform.Find("attach_back").GetComponentsInChildren<MeshRenderer>(true).Where(r => r.enabled).ToList();
+        // One skinned copy holds both blades; the vanilla ones in hand and on the back are gone.
+        var skin = Assert.Single(prefab.transform.Find("attach_skin").GetComponentsInChildren<SkinnedMeshRenderer>(true));
+        var back = prefab.transform.Find("attach_back").GetComponentsInChildren<MeshRenderer>(true).ToList();
         Assert.Equal(2, back.Count);
 
         var model = ModelOf("WarglaivesOfAzzinoth");
@@ -369,28 +386,44 @@ public class WeaponTests : IDisposable
         Assert.True(centre.magnitude < 1e-4f, centre.ToString());
         Assert.All(prefab.GetComponentsInChildren<Transform>(true).Where(t => t.name == "UpgraderGlow"), t => Assert.False(t.gameObject.activeSelf));
 
-        foreach (var holder in back.Select(r => r.transform).Append(skin))
-        {
-            var aura = holder.GetComponentsInChildren<ParticleSystem>(true).Where(p => p.name.StartsWith("fel_")).Select(p => p.main.startColor.color).ToList();
-            Assert.Equal(new[] { new Color(0.4f, 1f, 0.3f, 0.8f), new Color(0.4f, 1f, 0.3f) }, aura);
-        }
+        // The aura is on the blade copies only.
+        var fel = new[] { new Color(0.4f, 1f, 0.3f, 0.8f), new Color(0.4f, 1f, 0.3f) };
+        var holders = back.Select(r => r.transform).Append(skin.transform).ToList();
+        Assert.All(holders, h => Assert.Equal(fel, Aura(h)));
+        Assert.Equal(6, Aura(prefab.transform).Count());
+
+        // In hand on the player: the pair on his hands, with its aura; sheathed: crossed on his back.
+        Equip("WarglaivesOfAzzinoth");
+        var (hands, bones) = InHand("WarglaivesOfAzzinoth");
+        Assert.Equal(new[] { "RightHand", "LeftHand" }, bones);
+        Assert.Equal(fel, Aura(hands.transform));
+        var backMelee = P.GetComponent<VisEquipment>().m_backMelee;
+        P.HideHandItems();
+        World.Step();
+        Assert.Equal((false, 2, 4), ((bool)hands, backMelee.GetComponentsInChildren<MeshRenderer>().Length, Aura(backMelee).Count()));
+        P.ShowHandItems();
+        World.Step();
+        Assert.Equal((2, 0), (InHand("WarglaivesOfAzzinoth").Item2.Length, backMelee.GetComponentsInChildren<MeshRenderer>().Length));
     }
 
     [Fact]
     public void HiddenBladesRideTheForearmsAndSpeedUpUnarmed()
     {
-        var prefab = World.Item(HiddenBlades.Id).Prefab;
-        Assert.Equal(new[] { "RightForeArm", "LeftForeArm" }, prefab.GetComponentsInChildren<SkinBoneNames>(true).Select(b => b.Names.Single()));
         var materials = ModelOf(HiddenBlades.Id).GetComponent<MeshRenderer>().sharedMaterials;
         Assert.Equal((0.5f, 0f), (materials[0].GetFloat("_Metallic"), materials[1].GetFloat("_Metallic")));
         Assert.Same(World.Shared(HiddenBlades.Id).m_equipStatusEffect, ObjectDB.instance.GetStatusEffect(("SE_" + HiddenBlades.Id).GetStableHashCode()));
 
+        // Worn on the forearms; a hit raises Unarmed by the swing's raise amount, half again.
         var skills = P.GetSkills();
         var level = skills.GetSkillLevel(Skill.Unarmed);
         Equip(HiddenBlades.Id);
-        skills.RaiseSkill(Skill.Unarmed);
+        Assert.Equal(new[] { "RightForeArm", "LeftForeArm" }, InHand(HiddenBlades.Id).Item2);
+        Spawn("Greydwarf", 0f, 1.5f);
+        P.AddStamina(100f);
+        Assert.True(P.StartAttack(null, false));
+        World.Step();
         var raised = skills.GetSkillLevel(Skill.Unarmed);
         skills.SetSkillLevel(Skill.Unarmed, level);
-        Assert.Equal(level + 1.5f, raised);
+        Assert.Equal(level + 1.5f * World.Shared(HiddenBlades.Id).m_attack.m_raiseSkillAmount, raised);
     }
 }

@@ -23,6 +23,9 @@ Recipe = Iron:5, malformed ,Nope:3,Crystal:1,Silver:x
 [Anduril]
 Recipe = SwordIron:1,TrophyGoblinKing:3
 Damage = Slash:12.5,bogus:3,fire:2
+
+[ElderWand]
+EitrCost = 25
 ";
 
         public static void Start()
@@ -67,5 +70,15 @@ Damage = Slash:12.5,bogus:3,fire:2
         }
 
         public static void Step(int frames = 1) => Host.Step(frames);
+
+        /// <summary>Whether a Greydwarf that far ahead of the player notices him in its first frame.</summary>
+        public static bool Noticed(float distance)
+        {
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), Player.transform.position + Vector3.forward * distance, Quaternion.identity);
+            Step();
+            var noticed = go.GetComponent<BaseAI>().IsAlerted();
+            ZNetScene.instance.Destroy(go);
+            return noticed;
+        }
     }
 }
