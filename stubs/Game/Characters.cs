@@ -91,6 +91,7 @@ public class Character : MonoBehaviour
         if (IsDead() || hit == null) return;
         if (OnHitWhileDodging(hit)) return;
         var attacker = hit.GetAttacker();
+        if (attacker) BlockAttack(hit, attacker);
         m_seman.OnDamaged(hit, attacker);
         if (m_baseAI && !m_baseAI.IsAlerted() && hit.m_backstabBonus > 1f)
             hit.ApplyModifier(hit.m_backstabBonus);
@@ -102,6 +103,9 @@ public class Character : MonoBehaviour
 
     // A dodging player is not hurt; see Player.
     protected virtual bool OnHitWhileDodging(HitData hit) => false;
+
+    // A player holding block lessens a blow; see Player.
+    protected virtual void BlockAttack(HitData hit, Character attacker) { }
 
     public HitData.DamageModifiers GetDamageModifiers()
     {
@@ -416,6 +420,14 @@ public class Player : Humanoid
     public float m_baseEitr;
     public float m_eitrRegen = 2f;
     public float m_dodgeStaminaUsage = 10f;
+    // Ground speeds in m/s, and the stamina per second that running and sneaking cost.
+    public float m_walkSpeed = 4f;
+    public float m_runSpeed = 7f;
+    public float m_crouchSpeed = 2f;
+    public float m_runStaminaDrain = 10f;
+    public float m_sneakStaminaDrain = 5f;
+    // Seconds after raising block in which a blow is parried.
+    public float m_perfectBlockInterval = 0.25f;
     public EffectList m_dodgeEffects = new EffectList();
     public GameObject m_tombstone;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
@@ -428,6 +440,7 @@ public class Player : Humanoid
     protected bool m_crouchToggled;
     protected bool m_run;
     protected bool m_blocking;
+    protected float m_blockStartTime;
     protected float m_stealthFactor = 1f;
     protected bool m_dodgeInvincible;
     protected float m_dodgeTimer;
@@ -474,11 +487,12 @@ public class Player : Humanoid
         }
         m_dodgeTimer = Mathf.Max(0f, m_dodgeTimer - dt);
         if (m_dodgeTimer <= 0f) m_dodgeInvincible = false;
+        var drained = UpdateMovement(dt);
         var regen = 1f;
         m_seman.ModifyStaminaRegen(ref regen);
         if (!InAttack() && !InDodge())
         {
-            m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + m_staminaRegen * regen * dt);
+            if (!drained) m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + m_staminaRegen * regen * dt);
             m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * dt);
         }
         if (m_actionQueue.Count > 0)
@@ -488,6 +502,25 @@ public class Player : Humanoid
             if (action.m_time >= action.m_duration) m_actionQueue.RemoveAt(0);
         }
         UpdateStealth(dt);
+    }
+
+    // Walks, runs or sneaks along the move direction on flat ground; true when running or sneaking spent stamina.
+    private bool UpdateMovement(float dt)
+    {
+        var dir = new Vector3(m_moveDir.x, 0f, m_moveDir.z);
+        if (IsDead() || dir.magnitude < 0.01f) return false;
+        dir = dir.normalized;
+        var running = m_run && m_stamina > 0f;
+        var crouching = IsCrouching();
+        var speed = crouching ? m_crouchSpeed : running ? m_runSpeed : m_walkSpeed;
+        m_seman.ModifySpeed(speed, ref speed, this, dir);
+        transform.position += dir * speed * dt;
+        if (!running && !crouching) return false;
+        var drain = running ? m_runStaminaDrain : m_sneakStaminaDrain;
+        if (running) m_seman.ModifyRunStaminaDrain(drain, ref drain);
+        else m_seman.ModifySneakStaminaUsage(drain, ref drain);
+        UseStamina(drain * dt);
+        return true;
     }
 
     public void SetLocalPlayer() => m_localPlayer = this;
@@ -545,6 +578,7 @@ public class Player : Humanoid
     {
         m_moveDir = movedir;
         m_run = run;
+        if (block && !m_blocking) m_blockStartTime = Time.time;
         m_blocking = block;
         if (crouch) m_crouchToggled = !m_crouchToggled;
         if (dodge) Dodge();
@@ -577,6 +611,19 @@ public class Player : Humanoid
         Debug.Log($"{GetPlayerName()} dodged a hit");
     }
 
+    // Holding block takes the weapon's block power off the blow, more on a parry, and credits the weapon's block adrenaline.
+    protected override void BlockAttack(HitData hit, Character attacker)
+    {
+        var blocker = GetCurrentWeapon();
+        if (!m_blocking || blocker == null) return;
+        var parry = Time.time - m_blockStartTime < m_perfectBlockInterval;
+        var power = blocker.GetBlockPower(blocker.m_quality) * (parry ? blocker.m_shared.m_timedBlockBonus : 1f);
+        var total = hit.GetTotalDamage();
+        if (total > 0f) hit.m_damage.Modify(Mathf.Max(0f, total - power) / total);
+        AddAdrenaline(parry ? blocker.m_shared.m_perfectBlockAdrenaline : blocker.m_shared.m_blockAdrenaline);
+        Debug.Log($"{GetPlayerName()} {(parry ? "parried" : "blocked")} a blow");
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetStealthFactor() => m_stealthFactor;
 
@@ -585,7 +632,7 @@ public class Player : Humanoid
     private void UpdateStealth(float dt)
     {
         var target = IsCrouching() ? 0.5f : 1f;
-        m_seman.ModifyStealth(target, ref target);
+        if (IsCrouching()) m_seman.ModifyStealth(target, ref target);
         target = Mathf.Clamp01(target);
         m_stealthFactor = Mathf.MoveTowards(m_stealthFactor, target, dt);
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_stealth, m_stealthFactor);
@@ -745,9 +792,11 @@ public class ZSyncAnimation : MonoBehaviour
 public class BaseAI : MonoBehaviour
 {
     protected bool m_alerted;
+    // Seconds since the alerted creature last noticed a foe.
+    protected float m_unseenTime;
 
     public bool IsAlerted() => m_alerted;
-    public void SetAlerted(bool alert) => m_alerted = alert;
+    public void SetAlerted(bool alert) { m_alerted = alert; m_unseenTime = 0f; }
     public void Alert() => SetAlerted(true);
 
     public static bool IsEnemy(Character a, Character b)
@@ -764,15 +813,24 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public float m_viewRange = 30f;
+    public float m_viewAngle = 90f;
+    // Seconds without noticing a foe before an alerted creature calms down.
+    public float m_calmDownTime = 10f;
 
-    // Notices a hostile player within view range, shrunk by how hidden the player is.
+    // Notices a hostile player in front within view range, shrunk by how hidden the player is; calms down when it notices none for a while.
     void Update()
     {
         var self = GetComponent<Character>();
-        foreach (var c in Character.GetAllCharacters())
-            if (c is Player player && !player.IsDead() && IsEnemy(self, player)
-                && Vector3.Distance(player.transform.position, transform.position) <= m_viewRange * player.GetStealthFactor())
-                Alert();
+        if (Character.GetAllCharacters().Any(c => c is Player player && !player.IsDead() && IsEnemy(self, player) && Sees(player))) Alert();
+        else if (m_alerted && (m_unseenTime += Time.deltaTime) >= m_calmDownTime) SetAlerted(false);
+    }
+
+    bool Sees(Player player)
+    {
+        var to = player.transform.position - transform.position;
+        to.y = 0f;
+        return to.magnitude <= m_viewRange * player.GetStealthFactor()
+            && Vector3.Dot(transform.forward, to.normalized) >= Mathf.Cos(m_viewAngle / 2f * Mathf.Deg2Rad);
     }
 }
 
@@ -882,7 +940,9 @@ public class VisEquipment : MonoBehaviour
         {
             if (m_backItemInstance) Destroy(m_backItemInstance);
             m_currentBackItemHash = Want("back");
-            m_backItemInstance = AttachItem(m_currentBackItemHash, m_backMelee, "attach_back");
+            // Its back model, or else the one held in hand.
+            var back = ItemPrefab(m_currentBackItemHash);
+            m_backItemInstance = AttachItem(m_currentBackItemHash, m_backMelee, back && back.transform.Find("attach_back") ? "attach_back" : "attach");
         }
         if (m_currentHelmetItemHash != Want("helmet"))
         {

@@ -102,6 +102,8 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifyRaiseSkill(Skills.SkillType skill, ref float value) { }
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyStealth(float baseStealth, ref float stealth) { }
+    public virtual void ModifyRunStaminaDrain(float baseDrain, ref float drain) { }
+    public virtual void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
     public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit) { }
     public virtual void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
@@ -165,6 +167,8 @@ public class SE_Stats : StatusEffect
 
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) => speed += baseSpeed * m_speedModifier;
     public override void ModifyStealth(float baseStealth, ref float stealth) => stealth += baseStealth * m_stealthModifier;
+    public override void ModifyRunStaminaDrain(float baseDrain, ref float drain) => drain += baseDrain * m_runStaminaDrainModifier;
+    public override void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse) => staminaUse += baseStaminaUse * m_sneakStaminaUseModifier;
     public override void ModifyMaxCarryWeight(float baseLimit, ref float limit) => limit += m_addMaxCarryWeight;
     public override void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse) => staminaUse += baseStaminaUse * m_attackStaminaUseModifier;
 
@@ -345,6 +349,8 @@ public class SEMan
     public void ModifyRaiseSkill(Skills.SkillType skill, ref float value) { foreach (var se in m_statusEffects) se.ModifyRaiseSkill(skill, ref value); }
     public void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { foreach (var se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, character, dir); }
     public void ModifyStealth(float baseStealth, ref float stealth) { foreach (var se in m_statusEffects) se.ModifyStealth(baseStealth, ref stealth); }
+    public void ModifyRunStaminaDrain(float baseDrain, ref float drain) { foreach (var se in m_statusEffects) se.ModifyRunStaminaDrain(baseDrain, ref drain); }
+    public void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse) { foreach (var se in m_statusEffects) se.ModifySneakStaminaUsage(baseStaminaUse, ref staminaUse); }
     public void ModifyMaxCarryWeight(float baseLimit, ref float limit) { foreach (var se in m_statusEffects) se.ModifyMaxCarryWeight(baseLimit, ref limit); }
     public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse) { foreach (var se in m_statusEffects) se.ModifyAttackStaminaUsage(baseStaminaUse, ref staminaUse); }
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (var se in m_statusEffects) se.ModifyAttack(skill, ref hitData); }

@@ -53,9 +53,10 @@ public class ArmorSetTests : IDisposable
     static bool ShowsOwnIcon(string se) => P.GetSEMan().GetStatusEffect(se.GetStableHashCode()).m_icon is { } i && i == ObjectDB.instance.GetStatusEffect(se.GetStableHashCode()).m_icon;
     static Color IconPixel(string item, bool source) => (source ? ObjectDB.instance.GetItemPrefab(World.Item(item).SourceName).GetComponent<ItemDrop>().m_itemData.m_shared : World.Shared(item)).m_icons[0].texture.GetPixel(5, 7);
 
-    Character Spawn(float x, float z)
+    // A Draugr x to the side and z ahead of the player, facing away from him unless asked.
+    Character Spawn(float x, float z, bool facing = false)
     {
-        _spawned.Add(Object.Instantiate(ZNetScene.instance.GetPrefab("Draugr"), P.transform.position + new Vector3(x, 0f, z), Quaternion.identity));
+        _spawned.Add(Object.Instantiate(ZNetScene.instance.GetPrefab("Draugr"), P.transform.position + new Vector3(x, 0f, z), Quaternion.Euler(0f, facing ? 180f : 0f, 0f)));
         return _spawned[^1].GetComponent<Character>();
     }
 
@@ -253,14 +254,14 @@ public class ArmorSetTests : IDisposable
     public void UnseenStepSneaksFasterAndLessSeenAndHoldsStealthWhileToggledButNotCrouching()
     {
         var robe = Wear(Hood[0], Hood[1])[1];
-        float Speed() { float v = 2f; P.GetSEMan().ModifySpeed(2f, ref v, P, Vector3.forward); return v; }
-        Assert.Equal(2f, Speed());
+        // Standing: a free 4 m a second, and seen as without the set.
+        Assert.Equal(((4d, 0d), true), (World.Walk(), World.Noticed(29f)));
         Crouch();
         World.Step(60);
-        // Crouched: 25% faster and 40% less seen than the crouch's 0.5.
-        Assert.Equal((2.5f, 0.3f), (Speed(), R(P.GetStealthFactor())));
-        // Creatures see him at 30 m times that factor, not beyond.
-        Assert.Equal((true, false), (World.Noticed(8.5f), World.Noticed(9.5f)));
+        // Crouched: 25% faster than the plain 2 m a second for half its 5 stamina, and 40% less seen than the crouch's 0.5.
+        Assert.Equal(((2.5d, 2.5d), 0.3f), (World.Walk(), R(P.GetStealthFactor())));
+        // Creatures in front see him at 30 m times that factor, not beyond; one facing away not even at 3 m.
+        Assert.Equal((true, false, false), (World.Noticed(8.5f), World.Noticed(9.5f), World.Noticed(3f, facingAway: true)));
         Controls(true); // running with crouch still toggled: the game would let the factor rise
         World.Step(30);
         Assert.Equal((false, 0.3f, 0.3f), (P.IsCrouching(), R(P.GetStealthFactor()), R(P.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_stealth))));
@@ -272,6 +273,7 @@ public class ArmorSetTests : IDisposable
     [Fact]
     public void EagleVisionShadesHostilesInRangeWhileCrouched()
     {
+        Frame.Step(31f); // past an earlier message's cooldown
         var legs = Wear(Hood.Take(3).ToArray())[2];
         // Another creature in front of the near one does not hide it.
         Character near = Spawn(0f, 5f), starred = Spawn(3f, 5f), inFront = Spawn(0f, 2.5f);
@@ -348,9 +350,16 @@ public class ArmorSetTests : IDisposable
     public void AssassinationKillsAnUnawareCreatureWithTheHiddenBlades()
     {
         Wear(Hood);
-        var target = Spawn(0f, 2f);
+        var target = Spawn(0f, 4f);
         int effects = Count("fx_backstab");
-        target.Damage(Hit(SK.Unarmed));
+        // Crouch-walks up behind it for a second, then strikes.
+        var from = P.transform.position;
+        _undo.Add(() => P.transform.position = from);
+        Crouch();
+        P.SetControls(Vector3.forward, false, false, false, false, false, false, false);
+        World.Step(60);
+        P.SetControls(Vector3.zero, true, false, false, false, false, false, false);
+        World.Step();
         Assert.Equal((true, effects + 1), (target.IsDead(), Count("fx_backstab")));
     }
 
@@ -368,7 +377,7 @@ public class ArmorSetTests : IDisposable
         skills.SetSkillLevel(SK.Unarmed, 30f); skills.SetSkillLevel(SK.Sneak, 50f);
         Assert.Equal(new[] { 450f, 487.5f, 300f }, new[] { Assassinate(600f), Assassinate(1300f), Assassinate(2000f, 1, true) });
         // Not on a creature that has noticed the player, nor without the blades in hand or without Creed.
-        var alerted = Spawn(0f, 3f);
+        var alerted = Spawn(0f, 3f, facing: true);
         World.Step();
         alerted.Damage(Hit(SK.Unarmed));
         Assert.Equal(99f, alerted.GetHealth());
@@ -385,13 +394,12 @@ public class ArmorSetTests : IDisposable
         Wear(Hood);
         Character giant = Spawn(0f, 2f), boss = Spawn(1f, 2f);
         Assert.Equal((300f, 200f), (Assassinate(giant, 600f), Assassinate(boss, 2000f, 1, true)));
-        // Hit, they have noticed him; the stand-in's creatures never calm down, so that is undone here.
-        void Unaware() { giant.GetBaseAI().SetAlerted(false); boss.GetBaseAI().SetAlerted(false); }
-        Frame.Step(299f);
-        Unaware();
-        Assert.Equal(0f, Assassinate(giant));
-        Frame.Step(2f);
-        Unaware();
+        // Hit, they have noticed him; with him staying behind them they calm down within seconds.
+        World.Step(60);
+        Assert.True(giant.GetBaseAI().IsAlerted());
+        Frame.Step(298f);
+        Assert.Equal((false, 0f), (giant.GetBaseAI().IsAlerted(), Assassinate(giant)));
+        Frame.Step(11f);
         Assert.Equal((300f, 0f), (Assassinate(giant), Assassinate(boss)));
     }
 }

@@ -35,6 +35,7 @@ namespace MysticalWeapons.Tests
             }
             me.GetSEMan().RemoveStatusEffect("Staff_shield".GetStableHashCode());
             me.AddStamina(me.GetMaxStamina());
+            me.SetControls(Vector3.zero, false, false, false, false, false, false, false); // block let go
             me.SetLocalPlayer();
             World.Step();
         }

@@ -48,10 +48,10 @@ public class WeaponTests : IDisposable
         World.Step();
     }
 
-    // A creature x to the side and z ahead of the player, which notices him in its first frame (no backstab).
+    // A creature x to the side and z ahead of the player, facing him, which notices him in its first frame (no backstab).
     private static Character Spawn(string name, float x, float z)
     {
-        var go = Object.Instantiate(ZNetScene.instance.GetPrefab(name), P.transform.position + new Vector3(x, 0f, z), Quaternion.identity);
+        var go = Object.Instantiate(ZNetScene.instance.GetPrefab(name), P.transform.position + new Vector3(x, 0f, z), Quaternion.Euler(0f, 180f, 0f));
         World.Step();
         Assert.True(go.GetComponent<BaseAI>().IsAlerted());
         return go.GetComponent<Character>();
@@ -97,6 +97,25 @@ public class WeaponTests : IDisposable
             Assert.Equal(expected, P.GetAdrenaline());
             if (expected == 0f) Spawn("Greydwarf", 0f, 1.5f).SetLevel(2); // lives through the blow
         }
+
+        // A creature's blow: whole when not blocked; blocked, less the block power (10) for BlockAdrenaline;
+        // with the block raised just as it lands, parried (power x1.5) for ParryAdrenaline.
+        var foe = Spawn("Greydwarf", 0f, 3f);
+        (float, float) Blow(float damage, bool block, int held)
+        {
+            P.AddAdrenaline(-1000f);
+            P.SetControls(Vector3.zero, false, false, block, false, false, false, false);
+            World.Step(held);
+            var hit = new HitData(damage) { m_hitType = HitData.HitType.EnemyHit };
+            hit.SetAttacker(foe);
+            var health = P.GetHealth();
+            P.Damage(hit);
+            P.SetControls(Vector3.zero, false, false, false, false, false, false, false);
+            var taken = health - P.GetHealth();
+            P.SetHealth(P.GetMaxHealth());
+            return (taken, P.GetAdrenaline());
+        }
+        Assert.Equal(new[] { (6f, 0f), (2f, 8f), (0f, 12f) }, new[] { Blow(6f, false, 30), Blow(12f, true, 30), Blow(12f, true, 0) });
     }
 
     [Fact]
@@ -126,7 +145,9 @@ public class WeaponTests : IDisposable
         var glow = ModelOf("Sylspear").GetComponentInChildren<Light>(true);
         Assert.Equal((new Vector3(0f, 1.25f, 0f), syl), (glow.transform.localPosition, glow.color));
 
+        Assert.Equal((7d, 10d), World.Walk(run: true)); // a second's run and its stamina
         Equip("Sylspear");
+        Assert.Equal((7d, 7.5d), World.Walk(run: true)); // a quarter less with the spear
         var wind = (SE_Stats)SE("SE_Windrunner");
         Assert.Equal((3f, 0.3f, -1f, 1.5f), (wind.m_maxMaxFallSpeed, wind.m_jumpModifier.y, wind.m_fallDamageModifier, wind.m_staminaRegenMultiplier));
         float fall = 50f;
@@ -139,6 +160,7 @@ public class WeaponTests : IDisposable
         Assert.Equal(new[] { "SE_WindrunnerSheathed", "SE_SylSpren" }, P.GetSEMan().GetStatusEffects().Select(se => se.name).Where(n => n.StartsWith("SE_Syl") || n.StartsWith("SE_Wind")));
         Assert.True(SE("SE_WindrunnerSheathed").m_hidden); // Syl's icon stands for both
         var ball = Assert.Single(Live<Transform>("SylSpren"));
+        Assert.Empty(P.GetComponent<VisEquipment>().m_backMelee.GetComponentsInChildren<Renderer>(true)); // Syl, not the spear on the back
         Assert.Same(ZNetScene.instance.GetPrefab("SylSpren"), ((SE_Demister)SE("SE_SylSpren")).m_ballPrefab);
         Assert.All(ball.GetComponentsInChildren<Light>(true), l => Assert.Equal(syl, l.color));
         Assert.All(ball.GetComponentsInChildren<ParticleSystem>(true), p => Assert.Equal(syl, p.main.startColor.color));

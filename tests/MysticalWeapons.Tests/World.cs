@@ -71,14 +71,27 @@ EitrCost = 25
 
         public static void Step(int frames = 1) => Host.Step(frames);
 
-        /// <summary>Whether a Greydwarf that far ahead of the player notices him in its first frame.</summary>
-        public static bool Noticed(float distance)
+        /// <summary>Whether a Greydwarf that far ahead of the player, facing him or away, notices him in its first frame.</summary>
+        public static bool Noticed(float distance, bool facingAway = false)
         {
-            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), Player.transform.position + Vector3.forward * distance, Quaternion.identity);
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), Player.transform.position + Vector3.forward * distance, Quaternion.Euler(0f, facingAway ? 0f : 180f, 0f));
             Step();
             var noticed = go.GetComponent<BaseAI>().IsAlerted();
             ZNetScene.instance.Destroy(go);
             return noticed;
+        }
+
+        /// <summary>Walks (or runs) forward for a second and steps back: the distance covered and the stamina spent.</summary>
+        public static (double, double) Walk(bool run = false)
+        {
+            Player.AddStamina(1000f);
+            var (from, stamina) = (Player.transform.position, Player.GetStamina());
+            Player.SetControls(Vector3.forward, false, false, false, false, false, run, false);
+            Step(60);
+            Player.SetControls(Vector3.zero, false, false, false, false, false, false, false);
+            var walked = (Math.Round((Player.transform.position - from).magnitude, 3), Math.Round(stamina - Player.GetStamina(), 3));
+            Player.transform.position = from;
+            return walked;
         }
     }
 }
