@@ -91,7 +91,7 @@ public class Character : MonoBehaviour
         if (IsDead() || hit == null) return;
         if (OnHitWhileDodging(hit)) return;
         var attacker = hit.GetAttacker();
-        if (attacker) BlockAttack(hit, attacker);
+        if (attacker) BlockAttack(hit);
         m_seman.OnDamaged(hit, attacker);
         if (m_baseAI && !m_baseAI.IsAlerted() && hit.m_backstabBonus > 1f)
             hit.ApplyModifier(hit.m_backstabBonus);
@@ -105,7 +105,7 @@ public class Character : MonoBehaviour
     protected virtual bool OnHitWhileDodging(HitData hit) => false;
 
     // A player holding block lessens a blow; see Player.
-    protected virtual void BlockAttack(HitData hit, Character attacker) { }
+    protected virtual void BlockAttack(HitData hit) { }
 
     public HitData.DamageModifiers GetDamageModifiers()
     {
@@ -612,7 +612,7 @@ public class Player : Humanoid
     }
 
     // Holding block takes the weapon's block power off the blow, more on a parry, and credits the weapon's block adrenaline.
-    protected override void BlockAttack(HitData hit, Character attacker)
+    protected override void BlockAttack(HitData hit)
     {
         var blocker = GetCurrentWeapon();
         if (!m_blocking || blocker == null) return;
