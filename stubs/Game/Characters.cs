@@ -516,6 +516,7 @@ public class Player : Humanoid
         m_seman.ModifySpeed(speed, ref speed, this, dir);
         transform.position += dir * speed * dt;
         if (!running && !crouching) return false;
+        if (crouching && m_skills) m_skills.RaiseSkill(Skills.SkillType.Sneak, dt); // sneaking trains Sneak by the seconds walked
         var drain = running ? m_runStaminaDrain : m_sneakStaminaDrain;
         if (running) m_seman.ModifyRunStaminaDrain(drain, ref drain);
         else m_seman.ModifySneakStaminaUsage(drain, ref drain);

@@ -253,13 +253,17 @@ public class ArmorSetTests : IDisposable
     [Fact]
     public void UnseenStepSneaksFasterAndLessSeenAndHoldsStealthWhileToggledButNotCrouching()
     {
+        // Without the set, a second's crouch-walk: 2 m for 5 stamina, and a level of Sneak.
+        Crouch();
+        Assert.Equal((2d, 5d, 1d), World.Walk());
+        Crouch();
         var robe = Wear(Hood[0], Hood[1])[1];
-        // Standing: a free 4 m a second, and seen as without the set.
-        Assert.Equal(((4d, 0d), true), (World.Walk(), World.Noticed(29f)));
+        // Standing: a free 4 m a second, training no Sneak, and seen as without the set.
+        Assert.Equal(((4d, 0d, 0d), true), (World.Walk(), World.Noticed(29f)));
         Crouch();
         World.Step(60);
-        // Crouched: 25% faster than the plain 2 m a second for half its 5 stamina, and 40% less seen than the crouch's 0.5.
-        Assert.Equal(((2.5d, 2.5d), 0.3f), (World.Walk(), R(P.GetStealthFactor())));
+        // Crouched: 25% faster for half the stamina, Sneak trained half as fast again, and 40% less seen than the crouch's 0.5.
+        Assert.Equal(((2.5d, 2.5d, 1.5d), 0.3f), (World.Walk(), R(P.GetStealthFactor())));
         // Creatures in front see him at 30 m times that factor, not beyond; one facing away not even at 3 m.
         Assert.Equal((true, false, false), (World.Noticed(8.5f), World.Noticed(9.5f), World.Noticed(3f, facingAway: true)));
         Controls(true); // running with crouch still toggled: the game would let the factor rise
@@ -346,9 +350,18 @@ public class ArmorSetTests : IDisposable
 
     float Assassinate(float health, int level = 1, bool boss = false) => Assassinate(Spawn(0f, 2f), health, level, boss);
 
+    // Puts the player's Unarmed and Sneak back when the test ends: strikes and sneaking train them.
+    void KeepSkills()
+    {
+        var skills = P.GetSkills();
+        float unarmed = skills.GetSkillLevel(SK.Unarmed), sneak = skills.GetSkillLevel(SK.Sneak);
+        _undo.Add(() => { skills.SetSkillLevel(SK.Unarmed, unarmed); skills.SetSkillLevel(SK.Sneak, sneak); });
+    }
+
     [Fact]
     public void AssassinationKillsAnUnawareCreatureWithTheHiddenBlades()
     {
+        KeepSkills();
         Wear(Hood);
         var target = Spawn(0f, 4f);
         int effects = Count("fx_backstab");
@@ -366,9 +379,8 @@ public class ArmorSetTests : IDisposable
     [Fact]
     public void AssassinationSharesFollowTheGiantChampionAndBossRulesAndSkill()
     {
+        KeepSkills();
         var skills = P.GetSkills();
-        float unarmed = skills.GetSkillLevel(SK.Unarmed), sneak = skills.GetSkillLevel(SK.Sneak);
-        _undo.Add(() => { skills.SetSkillLevel(SK.Unarmed, unarmed); skills.SetSkillLevel(SK.Sneak, sneak); });
         var worn = Wear(Hood);
         skills.SetSkillLevel(SK.Unarmed, 0f); skills.SetSkillLevel(SK.Sneak, 0f);
         // Giant by base health or by three stars: half; champion: a quarter; boss: a tenth.

@@ -145,9 +145,9 @@ public class WeaponTests : IDisposable
         var glow = ModelOf("Sylspear").GetComponentInChildren<Light>(true);
         Assert.Equal((new Vector3(0f, 1.25f, 0f), syl), (glow.transform.localPosition, glow.color));
 
-        Assert.Equal((7d, 10d), World.Walk(run: true)); // a second's run and its stamina
+        Assert.Equal((7d, 10d, 0d), World.Walk(run: true)); // a second's run and its stamina, training no Sneak
         Equip("Sylspear");
-        Assert.Equal((7d, 7.5d), World.Walk(run: true)); // a quarter less with the spear
+        Assert.Equal((7d, 7.5d, 0d), World.Walk(run: true)); // a quarter less with the spear
         var wind = (SE_Stats)SE("SE_Windrunner");
         Assert.Equal((3f, 0.3f, -1f, 1.5f), (wind.m_maxMaxFallSpeed, wind.m_jumpModifier.y, wind.m_fallDamageModifier, wind.m_staminaRegenMultiplier));
         float fall = 50f;

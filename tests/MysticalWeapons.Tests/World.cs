@@ -81,16 +81,17 @@ EitrCost = 25
             return noticed;
         }
 
-        /// <summary>Walks (or runs) forward for a second and steps back: the distance covered and the stamina spent.</summary>
-        public static (double, double) Walk(bool run = false)
+        /// <summary>Walks (or runs) forward for a second and steps back: the distance covered, the stamina spent and the Sneak gained.</summary>
+        public static (double, double, double) Walk(bool run = false)
         {
             Player.AddStamina(1000f);
-            var (from, stamina) = (Player.transform.position, Player.GetStamina());
+            var (from, stamina, sneak) = (Player.transform.position, Player.GetStamina(), Player.GetSkillLevel(Skills.SkillType.Sneak));
             Player.SetControls(Vector3.forward, false, false, false, false, false, run, false);
             Step(60);
             Player.SetControls(Vector3.zero, false, false, false, false, false, false, false);
-            var walked = (Math.Round((Player.transform.position - from).magnitude, 3), Math.Round(stamina - Player.GetStamina(), 3));
+            var walked = (Math.Round((Player.transform.position - from).magnitude, 3), Math.Round(stamina - Player.GetStamina(), 3), Math.Round(Player.GetSkillLevel(Skills.SkillType.Sneak) - sneak, 3));
             Player.transform.position = from;
+            Player.GetSkills().SetSkillLevel(Skills.SkillType.Sneak, sneak);
             return walked;
         }
     }
