@@ -97,8 +97,14 @@ namespace MysticalWeapons.Armor
         /// <summary>New body, new trimmed copies.</summary>
         internal static void Clear()
         {
-            // OriginalOf is kept so a trimmed mesh still on a renderer can be traced back to its
-            // source.
+            // Copies that no renderer shows are freed now; one still shown is freed by the patch
+            // once taken off. OriginalOf is kept so a trimmed mesh still on a renderer can be traced
+            // back to its source.
+            var shown = new HashSet<Mesh>(UnityEngine.Object.FindObjectsOfType<SkinnedMeshRenderer>(true).Select(r => r.sharedMesh));
+            foreach (Mesh copy in Variants.Values.SelectMany(set => set.Values).Where(m => OriginalOf.ContainsKey(m) && !shown.Contains(m)))
+            {
+                UnityEngine.Object.Destroy(copy);
+            }
             Variants.Clear();
             Covered.Clear();
         }
@@ -546,6 +552,12 @@ namespace MysticalWeapons.Armor
                 if (next && next != shown)
                 {
                     body.sharedMesh = next;
+                    // A copy that Clear dropped is never handed out again, so it is freed once
+                    // taken off.
+                    if (shown != original && !(Variants.TryGetValue(original, out var set) && set.ContainsValue(shown)))
+                    {
+                        UnityEngine.Object.Destroy(shown);
+                    }
                 }
             }
         }
