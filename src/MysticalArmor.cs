@@ -163,7 +163,7 @@ internal abstract class MysticalArmor : MysticalItem
         foreach (string file in files)
         {
             string bone = Path.GetFileNameWithoutExtension(file);
-            var builder = ModelUtil.LoadModelFile(file, 8, PrefabName + "/" + bone);
+            var builder = ModelUtil.LoadModelFile(file, MaxCustomMaterials, PrefabName + "/" + bone);
             if (builder == null) continue;
             var pivot = new GameObject("attach_" + bone) { layer = layer };
             pivot.SetActive(false);

@@ -12,9 +12,9 @@ namespace MysticalWeapons.Hallows
     internal class ElderWand : MysticalWeapon
     {
         /// <summary>
-        /// Hides the base member so the static patches below can compare items against this name.
+        /// The static patches below compare items against this name.
         /// </summary>
-        private new const string Name = "ElderWand";
+        private const string Name = "ElderWand";
         private const string DefaultBoltDamage = "lightning:18";
         private const string DefaultBoltDamagePerLevel = "lightning:1.2";
         /// <summary>
@@ -289,7 +289,7 @@ namespace MysticalWeapons.Hallows
                 {
                     return;
                 }
-                var weapon = ((Humanoid)__instance).GetCurrentWeapon();
+                var weapon = __instance.GetCurrentWeapon();
                 if (!DeathlyHallows.IsItem(weapon, Name) || !Shield())
                 {
                     return;
@@ -297,7 +297,7 @@ namespace MysticalWeapons.Hallows
                 // The cooldown is stamped before the shield is added. For example, a block at time
                 // 100 with a cooldown of 20 allows the next shield at 120.
                 _nextShield = Time.time + _shieldCooldown.Value;
-                ((Character)__instance).GetSEMan().AddStatusEffect(_shield, true, weapon.m_quality, ((Character)__instance).GetSkillLevel(Skills.SkillType.ElementalMagic));
+                __instance.GetSEMan().AddStatusEffect(_shield, true, weapon.m_quality, __instance.GetSkillLevel(Skills.SkillType.ElementalMagic));
             }
         }
 
@@ -305,17 +305,17 @@ namespace MysticalWeapons.Hallows
         public override void BuildModel(MeshBuilder b)
         {
             // the handle with its rings ...
-            b.Taper(0, -0.1f, 0.04f, 0.012f, 0.011f, 7);
+            b.Taper(Wood, -0.1f, 0.04f, 0.012f, 0.011f, 7);
             foreach (var y in new[] { -0.095f, -0.06f, -0.025f, 0.035f })
             {
                 // Each ring is 0.014 tall with radius 0.0155, standing proud of the handle's 0.011
                 // to 0.012.
-                b.Taper(1, y - 0.007f, y + 0.007f, 0.0155f, 0.0155f, 7);
+                b.Taper(Knot, y - 0.007f, y + 0.007f, 0.0155f, 0.0155f, 7);
             }
             // This is the end cap, which narrows from the handle's 0.012 to 0.009 at the butt.
-            b.Taper(1, -0.11f, -0.1f, 0.009f, 0.012f, 7);
+            b.Taper(Knot, -0.11f, -0.1f, 0.009f, 0.012f, 7);
             // ... and the shaft itself, its four knots standing proud of it.
-            b.Taper(0, 0.04f, 0.33f, ShaftRadius(0.04f), ShaftRadius(0.33f), 7);
+            b.Taper(Wood, 0.04f, 0.33f, ShaftRadius(0.04f), ShaftRadius(0.33f), 7);
             foreach (var y in new[] { 0.09f, 0.15f, 0.21f, 0.27f })
             {
                 // Each knot is 0.003 wider than the shaft at its height. At y = 0.09 the shaft is
@@ -323,11 +323,11 @@ namespace MysticalWeapons.Hallows
                 var r = ShaftRadius(y) + 0.003f;
                 // Two opposed tapers of 0.006 each make a bead 0.012 tall that swells by 0.002 to
                 // its middle.
-                b.Taper(1, y - 0.006f, y, r - 0.002f, r, 7);
-                b.Taper(1, y, y + 0.006f, r, r - 0.002f, 7);
+                b.Taper(Knot, y - 0.006f, y, r - 0.002f, r, 7);
+                b.Taper(Knot, y, y + 0.006f, r, r - 0.002f, 7);
             }
             // The tip closes from the shaft's last radius to a point of 0.001 over 0.015.
-            b.Taper(0, 0.33f, 0.345f, ShaftRadius(0.33f), 0.001f, 7);
+            b.Taper(Wood, 0.33f, 0.345f, ShaftRadius(0.33f), 0.001f, 7);
         }
 
         // the shaft narrows with height

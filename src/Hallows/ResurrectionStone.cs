@@ -115,7 +115,7 @@ namespace MysticalWeapons.Hallows
                 // The flag is set here and cleared in the Postfix, so SkillsDeathPatch skips only
                 // the skill loss during the local player's death with the stone equipped.
                 _spareSkills = __instance == Player.m_localPlayer
-                    && ((Humanoid)__instance).GetInventory().GetEquippedItems().Exists(i => DeathlyHallows.IsItem(i, "ResurrectionStone"));
+                    && __instance.GetInventory().GetEquippedItems().Exists(i => DeathlyHallows.IsItem(i, "ResurrectionStone"));
             }
 
             private static void Postfix(Player __instance)

@@ -306,7 +306,7 @@ namespace MysticalWeapons.Items
             // The near end has no owner until FinishOpen links it. If it never gets one, it counts
             // as closed 100,000,000 ticks (10 s) after its ready time.
             if (zdo.GetLong(OwnerKey, 0L) == 0L)
-                return ZNet.instance.GetTime().Ticks - zdo.GetLong(ReadyKey, 0L) > 100000000L;
+                return ZNet.instance.GetTime().Ticks - zdo.GetLong(ReadyKey, 0L) > (long)(AbandonedSeconds * 10000000f);
 
             long opened = zdo.GetLong(OpenedKey, 0L);
             // The test is strict: an end opened exactly at the cutoff stays open.

@@ -77,7 +77,7 @@ namespace MysticalWeapons.Weapons
 
         public override MaterialSpec[] Materials => new[]
         {
-            new MaterialSpec(new Color(0.72f, 0.72f, 0.76f), OuterRadius, default(Color)),
+            new MaterialSpec(new Color(0.72f, 0.72f, 0.76f), 0.75f, default(Color)),
             new MaterialSpec(new Color(0.22f, 0.13f, 0.07f), 0.2f, default(Color))
         };
 
