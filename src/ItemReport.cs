@@ -49,7 +49,7 @@ internal static class ItemReport
         try
         {
             Directory.CreateDirectory(OutputDir);
-            var names = new StringBuilder();
+            var report = new StringBuilder();
             var vanilla = VanillaCraftables(db);
             foreach (var item in Plugin.Items)
             {
@@ -57,14 +57,14 @@ internal static class ItemReport
                 // Without an explicit peer, the item's source prefab is the comparison.
                 var peerName = item.VanillaPeer ?? item.SourceName;
                 var peerPrefab = db.GetItemPrefab(peerName);
-                names.Append(Describe(item.Prefab, peerPrefab, peerName, vanilla));
+                report.Append(Describe(item.Prefab, peerPrefab, peerName, vanilla));
                 // A missing peer still gets a text entry, marked not found, but no image.
                 if (peerPrefab)
                     Render(item.Prefab, peerPrefab, Path.Combine(OutputDir, item.PrefabName + ".png"));
             }
 
-            File.WriteAllText(Path.Combine(OutputDir, "report.txt"), names.ToString());
-            Plugin.Log.LogInfo($"Item report (left: mystical item, right: vanilla peer; images in {OutputDir}):\n" + names);
+            File.WriteAllText(Path.Combine(OutputDir, "report.txt"), report.ToString());
+            Plugin.Log.LogInfo($"Item report (left: mystical item, right: vanilla peer; images in {OutputDir}):\n" + report);
         }
         catch (Exception e)
         {
@@ -312,7 +312,7 @@ internal static class ItemReport
         const int rows = 4;
         // Global ambient settings and the active render target are changed below and restored in
         // finally.
-        var saved = RenderSettings.ambientMode;
+        var savedMode = RenderSettings.ambientMode;
         var savedColor = RenderSettings.ambientLight;
         var savedTarget = RenderTexture.active;
         try
@@ -369,8 +369,8 @@ internal static class ItemReport
                 var right = Vector3.Cross(up, n);
                 // Both models share one scale per view so their sizes stay comparable. At 0.55,
                 // the larger span fills about 91% of the panel (1 / 1.1).
-                var halfH = bounds.Max(b => Mathf.Max(Span(b, up), Span(b, right)));
-                cam.orthographicSize = halfH * 0.55f;
+                var span = bounds.Max(b => Mathf.Max(Span(b, up), Span(b, right)));
+                cam.orthographicSize = span * 0.55f;
                 // The light falls along the view, coming from above and from one side.
                 lightGo.transform.rotation = Quaternion.LookRotation(n - up * 0.6f + right * 0.4f, up);
                 for (var side = 0; side < 2; side++)
@@ -400,7 +400,7 @@ internal static class ItemReport
         finally
         {
             RenderTexture.active = savedTarget;
-            RenderSettings.ambientMode = saved;
+            RenderSettings.ambientMode = savedMode;
             RenderSettings.ambientLight = savedColor;
             foreach (var m in models) Object.DestroyImmediate(m);
             Object.DestroyImmediate(camGo);
@@ -415,16 +415,16 @@ internal static class ItemReport
     private static void DrawGrid(Texture2D image)
     {
         var line = new Color(0.12f, 0.12f, 0.13f);
-        for (var x = 1; x < 4; x++)
+        for (var boundary = 1; boundary < 4; boundary++)
             for (var d = -3; d < 3; d++)
-                for (var y = 0; y < image.width; y++)
+                for (var along = 0; along < image.width; along++)
                 {
                     // Horizontal lines are 6 pixels thick at each 512-pixel row boundary. Because
-                    // the image is square, y can span both directions.
-                    image.SetPixel(y, x * Panel + d, line);
+                    // the image is square, one run along serves both directions.
+                    image.SetPixel(along, boundary * Panel + d, line);
                     // Only the middle vertical line is drawn, splitting the two view columns. Ours
                     // and the peer within one view are not separated.
-                    if (x == 2) image.SetPixel(x * Panel + d, y, line);
+                    if (boundary == 2) image.SetPixel(boundary * Panel + d, along, line);
                 }
     }
 }

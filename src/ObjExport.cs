@@ -44,14 +44,14 @@ namespace MysticalWeapons
                 // treated as a duplicate of the one kept.
                 for (int i = 0; i < list.Count; i += 6)
                 {
-                    int a = Vertex(b.Verts[list[i]]);
-                    int c = Vertex(b.Verts[list[i + 1]]);
-                    int d = Vertex(b.Verts[list[i + 2]]);
+                    int v0 = Vertex(b.Verts[list[i]]);
+                    int v1 = Vertex(b.Verts[list[i + 1]]);
+                    int v2 = Vertex(b.Verts[list[i + 2]]);
                     // Triangles collapsed by welding would be degenerate faces, so they are
                     // dropped.
-                    if (a == c || c == d || a == d) continue;
+                    if (v0 == v1 || v1 == v2 || v0 == v2) continue;
                     // the mirror flips every face, so the surviving winding is written with the reversed MeshBuilder.Tri winding
-                    faces.AppendLine($"f {a} {d} {c}");
+                    faces.AppendLine($"f {v0} {v2} {v1}");
                 }
             }
             obj.Append(faces);

@@ -68,15 +68,15 @@ namespace MysticalWeapons
                         nrm.Add(new Vector3(-Flt(s[1]), Flt(s[2]), Flt(s[3])).normalized);
                         break;
                     case "usemtl":
-                        string use = s.Length > 1 ? s[1] : "";
-                        int cut = use.LastIndexOf('_');
+                        string materialName = s.Length > 1 ? s[1] : "";
+                        int cut = materialName.LastIndexOf('_');
                         // The group comes from the suffix after the last underscore, e.g.
                         // "sword_2.001" gives 2; anything unparsable or out of range falls back to
                         // group 0.
-                        group = int.TryParse(cut >= 0 ? use.Substring(cut + 1).Split('.')[0] : "", out int parsed) && parsed >= 0 && parsed < b.Tris.Length ? parsed : 0;
+                        group = int.TryParse(cut >= 0 ? materialName.Substring(cut + 1).Split('.')[0] : "", out int parsed) && parsed >= 0 && parsed < b.Tris.Length ? parsed : 0;
                         // Only the first texture seen for a group is kept, so later usemtl lines
                         // for the same group cannot replace it.
-                        if (materialTextures.TryGetValue(use, out string map) && !groupTextures.ContainsKey(group)) groupTextures[group] = map;
+                        if (materialTextures.TryGetValue(materialName, out string map) && !groupTextures.ContainsKey(group)) groupTextures[group] = map;
                         break;
                     case "f":
                         (Vector3 p, Vector2 u, Vector3? n, BoneWeight? w)[] corners = new (Vector3, Vector2, Vector3?, BoneWeight?)[s.Length - 1];

@@ -35,7 +35,7 @@ namespace MysticalWeapons
             string key = prefab + "|" + ColorUtility.ToHtmlStringRGB(tint);
             // The liveness check catches cached textures that Unity has already destroyed, so they
             // are rebuilt.
-            if (Tinted.TryGetValue(key, out Texture2D done) && done) return done;
+            if (Tinted.TryGetValue(key, out Texture2D cached) && cached) return cached;
             if (!Greys.TryGetValue(prefab, out Grey grey)) Greys[prefab] = grey = Load(prefab, findVanilla);
             if (grey == null) return null;
             Color[] pixels = new Color[grey.Values.Length];

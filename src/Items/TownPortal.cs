@@ -59,21 +59,21 @@ namespace MysticalWeapons.Items
 
             // Records the z factor already applied to each transform, so a system under a rescaled
             // parent isn't scaled twice.
-            Dictionary<Transform, float> undone = new Dictionary<Transform, float>();
+            Dictionary<Transform, float> applied = new Dictionary<Transform, float>();
             foreach (ParticleSystem ps in swirl.GetComponentsInChildren<ParticleSystem>(true))
             {
                 if (ps.transform == swirl.transform) continue;
-                float now = 1f;
+                float parentZ = 1f;
                 for (Transform p = ps.transform.parent; p != swirl.transform; p = p.parent)
-                    if (undone.TryGetValue(p, out float f)) now *= f;
+                    if (applied.TryGetValue(p, out float f)) parentZ *= f;
                 // Dark systems should end up 3x deep in z, the rest 1x, counting what their
                 // parents already got. A dark child of a dark parent gets 3/3 = 1 (no change), and
                 // a bright child of it gets 1/3.
-                float fix = (IsVoid(ps) ? 3f : 1f) / now;
+                float fix = (IsVoid(ps) ? 3f : 1f) / parentZ;
                 if (!Mathf.Approximately(fix, 1f))
                 {
                     ps.transform.localScale = Vector3.Scale(ps.transform.localScale, new Vector3(1f, 1f, fix));
-                    undone[ps.transform] = fix;
+                    applied[ps.transform] = fix;
                 }
             }
             Recolour(swirl);
@@ -92,8 +92,8 @@ namespace MysticalWeapons.Items
             float radius = PortalScroll.MistClearRadius.Value;
             // A radius of zero or less turns mist clearing off.
             if (radius <= 0f) return;
-            GameObject stone = findVanilla(WispSource);
-            SE_Demister mist = stone ? stone.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_equipStatusEffect as SE_Demister : null;
+            GameObject wisp = findVanilla(WispSource);
+            SE_Demister mist = wisp ? wisp.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_equipStatusEffect as SE_Demister : null;
             Demister area = mist && mist.m_ballPrefab ? mist.m_ballPrefab.GetComponentInChildren<Demister>(true) : null;
             // The copied cloud's reach is set through its force field, so a demister without one
             // is no use.
@@ -109,7 +109,7 @@ namespace MysticalWeapons.Items
             ParticleSystemForceField field = cloud.GetComponent<ParticleSystemForceField>();
             float built = field.endRange;
             field.endRange = radius;
-            Plugin.Log.LogInfo(PrefabName + ": clears mist like '" + stone.name + "' (" + area.name
+            Plugin.Log.LogInfo(PrefabName + ": clears mist like '" + wisp.name + "' (" + area.name
                 + ", its radius " + built.ToString("0.#") + " m, ours " + radius.ToString("0.#") + " m)");
         }
 
@@ -310,7 +310,7 @@ namespace MysticalWeapons.Items
 
             long opened = zdo.GetLong(OpenedKey, 0L);
             // The test is strict: an end opened exactly at the cutoff stays open.
-            if (Cutoffs.TryGetValue(zdo.GetLong(OwnerKey, 0L), out long closed) && opened < closed)
+            if (Cutoffs.TryGetValue(zdo.GetLong(OwnerKey, 0L), out long cutoff) && opened < cutoff)
                 return true;
 
             float limitMinutes = PortalScroll.TimeoutMinutes?.Value ?? 0f;
@@ -493,8 +493,8 @@ namespace MysticalWeapons.Items
             if (!me) return;
 
             bool isInside = _formed && Inside(me.transform.position, _atBed ? BedReach : 0.6f);
-            // "shown" is true only on the frame the player steps in, never on the first frame.
-            bool shown = _seen && isInside && !_inside;
+            // True only on the frame the player steps in, never on the first frame.
+            bool steppedIn = _seen && isInside && !_inside;
             _seen = true;
             _inside = isInside;
 
@@ -505,7 +505,7 @@ namespace MysticalWeapons.Items
                 _arrivalUntil = Mathf.Max(_arrivalUntil, Time.time + ArrivalGrace);
             _lastPlayer = me;
 
-            if (!shown || me.IsDead()) return;
+            if (!steppedIn || me.IsDead()) return;
             if (Time.time < _arrivalUntil || (_atBed && Time.time < _getUpUntil))
             {
                 me.Message(MessageHud.MessageType.Center, "The portal is still settling");
