@@ -112,9 +112,9 @@ namespace MysticalWeapons.Armor
                             expired.Add(pair.Key);
                         }
                     }
-                    foreach (var key2 in expired)
+                    foreach (var expiredKey in expired)
                     {
-                        LastAssassinated.Remove(key2);
+                        LastAssassinated.Remove(expiredKey);
                     }
                 }
                 // Recorded only after a hit that actually assassinates.

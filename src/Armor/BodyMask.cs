@@ -118,16 +118,16 @@ namespace MysticalWeapons.Armor
                 Variants[original] = set = new Dictionary<int, Mesh>();
             }
 
-            if (set.TryGetValue(worn, out Mesh got))
+            if (set.TryGetValue(worn, out Mesh variant))
             {
-                return got;
+                return variant;
             }
 
             // A failed build is logged and the original is cached for this mask, so it isn't
             // retried on every visual update.
             try
             {
-                got = BuildVariant(body, original, worn);
+                variant = BuildVariant(body, original, worn);
             }
             catch (Exception ex)
             {
@@ -136,18 +136,18 @@ namespace MysticalWeapons.Armor
 
             // Covers both a thrown exception and BuildVariant returning null for an unreadable
             // mesh.
-            if (!got)
+            if (!variant)
             {
-                got = original;
+                variant = original;
             }
 
-            set[worn] = got;
-            if (got != original)
+            set[worn] = variant;
+            if (variant != original)
             {
                 // Lets the patch find the original when this copy is the one shown next time.
-                OriginalOf[got] = original;
+                OriginalOf[variant] = original;
             }
-            return got;
+            return variant;
         }
 
         private static Mesh BuildVariant(SkinnedMeshRenderer body, Mesh original, int worn)

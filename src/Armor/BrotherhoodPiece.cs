@@ -432,14 +432,14 @@ namespace MysticalWeapons.Armor
                 var outside = materials[0];
                 // The style texture is recoloured when one is set; otherwise the main texture is
                 // used.
-                string maskChannel = outside.HasProperty("_StyleTex") && outside.GetTexture("_StyleTex")
+                string textureProperty = outside.HasProperty("_StyleTex") && outside.GetTexture("_StyleTex")
                     ? "_StyleTex" : "_MainTex";
-                if (!outside.HasProperty(maskChannel) || !outside.GetTexture(maskChannel)) continue;
+                if (!outside.HasProperty(textureProperty) || !outside.GetTexture(textureProperty)) continue;
 
                 // The lining texture is built once, from the first suitable renderer, and reused
                 // for all of them.
                 if (!_liningTexture)
-                    _liningTexture = Lining(outside.GetTexture(maskChannel));
+                    _liningTexture = Lining(outside.GetTexture(textureProperty));
                 // In Unity's cull modes, 2 culls back faces and 1 culls front faces. The outside
                 // draws only its front, and the inside copy draws only the back.
                 outside.SetFloat("_Cull", 2f);
@@ -447,7 +447,7 @@ namespace MysticalWeapons.Armor
                 // The copy keeps the shader and every other property of the outside material.
                 var inside = new Material(outside) { name = outside.name + "_lining" };
                 inside.SetFloat("_Cull", 1f);
-                inside.SetTexture(maskChannel, _liningTexture);
+                inside.SetTexture(textureProperty, _liningTexture);
 
                 // The lining has no metallic finish.
                 if (inside.HasProperty("_MetallicGlossMap"))
@@ -458,7 +458,7 @@ namespace MysticalWeapons.Armor
                 // Unity draws an extra material over the last submesh again, so the single mesh is
                 // drawn twice, once per side.
                 renderer.sharedMaterials = [outside, inside];
-                Plugin.Log.LogInfo($"{PrefabName}: lining on '{renderer.name}' through {maskChannel}, shader {outside.shader.name}");
+                Plugin.Log.LogInfo($"{PrefabName}: lining on '{renderer.name}' through {textureProperty}, shader {outside.shader.name}");
             }
         }
 

@@ -197,10 +197,10 @@ namespace MysticalWeapons.Armor
                 }
                 if (!_glow)
                 {
-                    GameObject obj = new GameObject("ShardplateStormlight");
-                    obj.transform.SetParent(transform, false);
-                    obj.transform.localPosition = new Vector3(0f, 1.3f, 0.3f);
-                    _glow = obj.AddComponent<Light>();
+                    GameObject lightObject = new GameObject("ShardplateStormlight");
+                    lightObject.transform.SetParent(transform, false);
+                    lightObject.transform.localPosition = new Vector3(0f, 1.3f, 0.3f);
+                    _glow = lightObject.AddComponent<Light>();
                     _glow.type = LightType.Point;
                     _glow.color = new Color(0.45f, 0.7f, 1f);
                     _glow.range = 4f;

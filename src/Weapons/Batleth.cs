@@ -160,10 +160,10 @@ namespace MysticalWeapons.Weapons
             // The prong's base is sampled at 36° and 48°, 0.02 outside the inner edge, so it
             // overlaps the blade. Its tip is their midpoint moved 0.17 toward the grip and 0.03
             // toward the middle.
-            float tip = 36f * Mathf.Deg2Rad * sign;
-            float root = 48f * Mathf.Deg2Rad * sign;
-            Vector2 a = Polar(tip, InnerRadius(tip) + 0.020f);
-            Vector2 b = Polar(root, InnerRadius(root) + 0.020f);
+            float angleA = 36f * Mathf.Deg2Rad * sign;
+            float angleB = 48f * Mathf.Deg2Rad * sign;
+            Vector2 a = Polar(angleA, InnerRadius(angleA) + 0.020f);
+            Vector2 b = Polar(angleB, InnerRadius(angleB) + 0.020f);
             return new[] { a, b, (a + b) * 0.5f + new Vector2(-0.17f, -0.03f * sign) };
         }
 

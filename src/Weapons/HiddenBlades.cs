@@ -82,7 +82,7 @@ namespace MysticalWeapons.Weapons
             b.Taper(Leather, -0.16f, -0.135f, 0.059f, 0.058f, sides: 12);
             b.Taper(Leather, -0.08f, -0.055f, 0.057f, 0.056f, sides: 12);
             // The binding across the wrist.
-            int binding = b.Verts.Count;
+            int bindingStart = b.Verts.Count;
             b.Box(Leather, new Rect(-0.008f, -0.1f, 0.016f, 0.085f), 0.0095f);
             // The blade.
             int bladeStart = b.Verts.Count;
@@ -97,15 +97,15 @@ namespace MysticalWeapons.Weapons
             });
             // The blade alone is turned a quarter about the up axis; the wraps and
             // the binding stay as they are.
-            Quaternion rise = Quaternion.AngleAxis(90f, Vector3.up);
+            Quaternion quarterTurn = Quaternion.AngleAxis(90f, Vector3.up);
             // Normals turn with the vertices so shading still matches the rotated blade.
             for (int i = bladeStart; i < b.Verts.Count; i++)
             {
-                b.Verts[i] = rise * b.Verts[i];
-                b.Normals[i] = rise * b.Normals[i];
+                b.Verts[i] = quarterTurn * b.Verts[i];
+                b.Normals[i] = quarterTurn * b.Normals[i];
             }
             // The binding and the blade are moved out along z.
-            for (int i = binding; i < b.Verts.Count; i++)
+            for (int i = bindingStart; i < b.Verts.Count; i++)
                 b.Verts[i] += new Vector3(0f, 0f, 0.052f);
         }
 

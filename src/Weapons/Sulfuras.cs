@@ -49,8 +49,8 @@ internal class Sulfuras : MysticalWeapon {
         ItemDrop.ItemData.SharedData axe = null;
         foreach (var s in ComboSources) {
             var src = FindVanilla(s);
-            var sid = src ? src.GetComponent<ItemDrop>() : null;
-            if (sid) { axe = sid.m_itemData.m_shared; break; }
+            var drop = src ? src.GetComponent<ItemDrop>() : null;
+            if (drop) { axe = drop.m_itemData.m_shared; break; }
         }
         // Without a battleaxe, nothing below runs, and the weapon keeps one attack with the
         // sledge's effects.
@@ -176,10 +176,10 @@ internal class Sulfuras : MysticalWeapon {
         fx.transform.localPosition = new Vector3(0f, HeadY, 0f);
         foreach (var ps in src.GetComponentsInChildren<ParticleSystem>(true)) {
             var r = ps.GetComponent<ParticleSystemRenderer>();
-            string mat = r && r.sharedMaterial ? r.sharedMaterial.name : "";
+            string materialName = r && r.sharedMaterial ? r.sharedMaterial.name : "";
             // Only the flame and spark systems are kept, picked by their material name prefix.
             // Particle systems without a renderer or material get an empty name and are skipped.
-            if (!mat.StartsWith("flame") && !mat.StartsWith("gnista")) continue;
+            if (!materialName.StartsWith("flame") && !materialName.StartsWith("gnista")) continue;
             var o = Object.Instantiate(ps.gameObject, fx.transform, false);
             o.name = ps.name;
             // The copy's own children are removed, so nested systems are not doubled. Only the

@@ -167,10 +167,10 @@ internal class Thunderfury : MysticalWeapon
             // Hierarchy scaling lets the crackle's localScale shrink the particles too.
             main.scalingMode = ParticleSystemScalingMode.Hierarchy;
             var renderer = particles.GetComponent<ParticleSystemRenderer>();
-            var material = renderer && renderer.sharedMaterial ? renderer.sharedMaterial.name : "";
+            var materialName = renderer && renderer.sharedMaterial ? renderer.sharedMaterial.name : "";
             // Particles are matched by material name prefix. Their emission is switched off rather
             // than being removed.
-            if (material.StartsWith("wispysmoke") || material.StartsWith("DraugrFangGlow"))
+            if (materialName.StartsWith("wispysmoke") || materialName.StartsWith("DraugrFangGlow"))
             {
                 // No smoke or glow around the orb.
                 var emission = particles.emission;

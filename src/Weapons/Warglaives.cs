@@ -98,11 +98,11 @@ namespace MysticalWeapons.Weapons
 
             // The blades in hand are skinned; those on the back are plain meshes.
             var handParent = prefab.transform.Find("attach_skin");
-            var handBone = handParent
+            var handRenderer = handParent
                 ? handParent.GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault(s => s.sharedMesh)
                 : null;
-            if (handBone)
-                AddAura(sources, handBone.transform, handBone,
+            if (handRenderer)
+                AddAura(sources, handRenderer.transform, handRenderer,
                     _auraSize.Value, _auraDensity.Value);
             var backParent = prefab.transform.Find("attach_back");
             if (backParent)
