@@ -142,11 +142,11 @@ internal class MeshBuilder
 
         // A single winding is emitted, turned so it faces the way the given normals point;
         // the weights follow the same vertex order.
-        var swap = Vector3.Dot(na!.Value + nb!.Value + nc!.Value, n) < 0;
+        var swap = Vector3.Dot(na.Value + nb.Value + nc.Value, n) < 0;
         if (!swap)
-            Add(sub, a, b, c, na.Value, nb!.Value, nc!.Value, ua, ub, uc);
+            Add(sub, a, b, c, na.Value, nb.Value, nc.Value, ua, ub, uc);
         else
-            Add(sub, a, c, b, na.Value, nc!.Value, nb!.Value, ua, uc, ub);
+            Add(sub, a, c, b, na.Value, nc.Value, nb.Value, ua, uc, ub);
         // Weights are only added when all three are given, and never on the flat, double-sided
         // path. IsSkinned needs one weight per vertex, so a single unweighted triangle leaves the
         // whole mesh unskinned.

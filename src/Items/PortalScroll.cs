@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace MysticalWeapons.Items;
 
-/// <summary>Tier six, the hearth scroll. Reading it while standing still opens a gateway home and
+/// <summary>The hearth scroll. Reading it while standing still opens a gateway home and
 /// another back to where you stood. The portals themselves are TownPortal's.</summary>
 /// <remarks>AutoAlign is off: the parchment is laid flat on its face and the whole mesh is spun
 /// up to read with its long edge vertical.</remarks>

@@ -75,7 +75,7 @@ namespace MysticalWeapons.Weapons
         // the blades in hand and holstered on the back.
         private void AddAura(GameObject prefab)
         {
-            var staff = FindVanilla.Invoke("StaffSkeleton");
+            var staff = FindVanilla("StaffSkeleton");
             var sources = staff
                 ? staff.GetComponentsInChildren<ParticleSystem>(true)
                     .Where(p => p.transform.parent && p.transform.parent.name == "equiped")
